@@ -1,0 +1,478 @@
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Hop.Core;
+using Windows.ApplicationModel.DataTransfer;
+
+namespace Hop;
+
+public sealed partial class MainWindow
+{
+    /// <summary>
+    /// Returns null for tool names not handled here; every handled tool returns a JSON string or
+    /// throws.
+    /// </summary>
+    private async Task<string> RunApplicationTool(string ownerId, string owner, string tool, JsonObject args, CancellationToken token)
+    {
+        var app = App.CurrentApp;
+        var settings = app.Store.Settings;
+        switch (tool)
+        {
+            case "settings_list":
+                return J(new
+                {
+                    settings.SearchEngine,
+                    settings.BlockAds,
+                    settings.ShowFrequentSites,
+                    settings.AiControlEnabled,
+                    settings.AskBeforeSensitiveActions,
+                    applicationWindows = settings.JobSchedule.ApplicationWindows,
+                    applicationWeekdays = settings.JobSchedule.ApplicationWeekdays,
+                    messageIntervalSeconds = settings.JobSchedule.MessageIntervalSeconds,
+                    bossDailyLimit = settings.JobSchedule.BossDailyLimit,
+                    automaticMessageHandling = settings.JobSchedule.Enabled,
+                    notificationConfigured = app.WeChatStatus == "WeComConnected" || app.Secrets.Has("wecom"),
+                    engines = SearchEngines.All.Select(e => e.Id),
+                    settableKeys = new[] { "search_engine", "block_ads", "show_frequent_sites", "application_windows", "application_weekdays", "job.messageIntervalSeconds", "job.bossDailyLimit", "job.automaticMessageHandling" }
+                });
+            case "settings_set":
+                // The assistant may not change its own control switch or the approval prompt;
+                // these two keys only change from the local settings screen.
+                if (Str("key") is "ai_control" or "ask_before_sensitive_actions")
+                    throw new InvalidOperationException(L10n.Get("AiControlLocalOnly"));
+                UpdateSetting(Str("key"), Str("value"));
+                return J(new { ok = true });
+            case "list_history":
+                return J(new
+                {
+                    ok = true,
+                    items = app.Store.History.Take(100).Select(item => new { title = item.Title, url = AiWorkspace.PageAddress(item.Url), visitedAt = item.VisitedAt })
+                });
+            case "clear_history":
+                await Approve("ClearHistory"); app.Store.ClearHistory(); return "{}";
+            case "list_bookmarks":
+                return J(new
+                {
+                    ok = true,
+                    items = app.Store.Bookmarks.Take(100).Select(item => new { title = item.Title, url = AiWorkspace.PageAddress(item.Url), addedAt = item.AddedAt })
+                });
+            case "remove_bookmark":
+                // Approval comes before the lookup, so the user is asked even when the address
+                // then matches nothing.
+                await Approve("RemoveBookmark");
+                var address = Str("url");
+                // Stored URLs are compared in the same PageAddress form that list_bookmarks
+                // reports, so addresses copied from that list match.
+                var matches = app.Store.Bookmarks.Where(item => AiWorkspace.PageAddress(item.Url) == address).ToArray();
+                // Zero or several matches both throw, so an ambiguous address never removes an
+                // arbitrary bookmark.
+                if (matches.Length != 1) throw new ArgumentException("Expected one matching bookmark URL.");
+                app.Store.RemoveBookmark(matches[0].Url); UpdateChrome(); return "{}";
+            case "list_downloads":
+                // Downloads from private windows are never shown to the assistant.
+                return J(new { ok = true, items = app.Store.Downloads.Where(d => !d.FromPrivateWindow).Take(100) });
+            case "site_blocking":
+                var blockedSite = PageSite(Str("url")) ?? throw new ArgumentException("Expected an HTTP(S) site.");
+                var blockingValue = Str("value");
+                // Without a value this only reads; both paths report the current blocking state
+                // for the site.
+                if (blockingValue is not null)
+                {
+                    if (!bool.TryParse(blockingValue, out var blocked)) throw new ArgumentException("Expected true or false.");
+                    settings.SetSiteBlocking(blockedSite, blocked); app.Store.Save();
+                }
+                return J(new { site = blockedSite, blocked = settings.BlockingEnabledFor(blockedSite) });
+            case "site_catalog":
+                return J(new { items = SuggestedSites.Value.Search(Str("query") ?? "").Take(TabLimit) });
+            case "browser_panel":
+                var panel = Str("panel");
+                switch (panel)
+                {
+                    case "bookmarks": ShowBookmarks(); break;
+                    case "history": ShowHistory(); break;
+                    case "downloads": ShowDownloads(); break;
+                    case "sites": ShowSites(); break;
+                    case "settings": ShowSettings(); break;
+                    case "more_settings": ShowMoreSettings(); break;
+                    case not null when StudioStore.Kinds.Contains(panel): ShowStudio(panel); break;
+                    default: throw new ArgumentException("Unknown panel.");
+                }
+                return "{}";
+            case "clear_browsing_data":
+                await Approve("ClearData");
+                await app.ClearBrowsingDataAsync(); return "{}";
+            case "download_manage":
+                var download = app.Store.Downloads.FirstOrDefault(d => d.Id == Str("id")) ?? throw new KeyNotFoundException("Unknown download.");
+                // Cancel needs a live operation in _downloads and forget needs a download that is
+                // not running; any other combination throws, including cancelling a finished
+                // download.
+                if (Str("action") == "cancel" && _downloads.TryGetValue(download.Id, out var operation)) operation.Cancel();
+                else if (Str("action") == "forget" && download.State != "running")
+                {
+                    // Only forgetting asks for approval; cancelling does not.
+                    await Approve("RemoveFromList"); app.Store.RemoveDownload(download.Id);
+                }
+                else throw new ArgumentException("Download action is unavailable.");
+                return "{}";
+            case "studio_list":
+                return J(new
+                {
+                    ok = true,
+                    items = app.Studios.List(Str("studio")!).Take(TabLimit)
+                });
+            case "studio_save":
+                return J(new
+                {
+                    ok = true,
+                    item = app.Studios.Save(
+                        Str("studio")!, Str("id"), Str("title")!, Str("state")!, Str("url") ?? "",
+                        Str("notes") ?? "", Str("due"))
+                });
+            case "commerce_save_product":
+                // Invariant culture makes "12.50" parse the same whatever the UI language is.
+                var listing = CommerceListing.Parse(Str("sku"), Str("currency"), Str("price"), Str("cost"), Str("stock"),
+                    System.Globalization.CultureInfo.InvariantCulture);
+                return J(new
+                {
+                    ok = true,
+                    item = app.Studios.Save(
+                        "commerce", Str("id"), Str("title")!, Str("state")!,
+                        Str("url") ?? "", Str("notes") ?? "", listing: listing)
+                });
+            case "commerce_get_profit":
+                return J(new
+                {
+                    totals = StudioReports.Inventory(app.Studios.List("commerce"))
+                });
+            case "creator_record_metrics":
+                var recordedMetrics = CreatorMetrics.Parse(
+                    Str("views"), Str("likes"), Str("comments"), DateTimeOffset.UtcNow);
+                app.Studios.RecordMetrics(Str("id"), recordedMetrics);
+                return J(recordedMetrics);
+            case "creator_export_csv":
+                return J(new
+                {
+                    ok = true,
+                    csv = StudioReports.CreatorCsv(app.Studios.List("creator").Take(100))
+                });
+            case "dev_check_site":
+                // Searching only developer records means an id from another studio is reported as
+                // unknown.
+                var project = app.Studios.List("developer").FirstOrDefault(p => p.Id == Str("id")) ??
+                    throw new KeyNotFoundException("Unknown project.");
+                return J(await app.CheckProjectSite(project, token));
+            case "studio_delete":
+                await Approve("Remove");
+                return J(new { ok = app.Studios.Delete(Str("studio")!, Str("id")!) });
+            case "job_start_chat":
+                var job = app.Studios.List("job").FirstOrDefault(p => p.Id == Str("id")) ??
+                    throw new KeyNotFoundException("Unknown job.");
+                var conversation = JobConversation.Parse(Str("conversation")) ??
+                    throw new ArgumentException("Expected a BOSS or LinkedIn conversation link.");
+                // Only one job chat runs at a time; the job and link are checked first, so bad
+                // input is reported even while a chat runs.
+                if (_jobChat != null) throw new InvalidOperationException("A chat is already running.");
+                RunJobChat(job, conversation, args["send_resume"]?.GetValue<bool>() == true, ownerId);
+                return J(new { ok = true, started = true, job = job.Title });
+            case "job_stop_chat":
+                // Only the client that started the chat can stop it; others get stopped=false and
+                // the chat goes on.
+                if (_jobChat != null && _jobStarter == ownerId)
+                {
+                    _jobChat.Cancel();
+                    return J(new { stopped = true });
+                }
+                return J(new { stopped = false });
+            case "notify_user":
+                // body is preferred and text is a fallback.
+                var notification = Str("body") ?? Str("text");
+                var title = Str("title");
+                // The body must be non-blank and at most 700 characters; the title is optional but
+                // at most 120.
+                if (string.IsNullOrWhiteSpace(notification) ||
+                    notification.Length > 700 ||
+                    title?.Length > 120)
+                    throw new ArgumentException("Expected a short notification.");
+                // Availability is checked before approval, so the user is never asked about a
+                // message that cannot be sent.
+                if (!app.CanNotify) return J(new { status = "unavailable" });
+                await Approve("WeComConnection");
+                // The connection kind is read before sending so the reply names the channel that
+                // was used.
+                var personal = app.WeChatStatus == "WeComConnected";
+                try
+                {
+                    // A title becomes its own first line, e.g. "Build" and "Done" are sent as
+                    // "Build\nDone".
+                    await app.SendNotification(
+                        string.IsNullOrWhiteSpace(title) ? notification : $"{title}\n{notification}",
+                        token);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    return J(new { status = "failed" });
+                }
+                return J(new { status = personal ? "sent_wechat" : "sent_wecom" });
+            default:
+                return null;
+        }
+    }
+
+    private async Task RunSmokeAsync(string folder)
+    {
+        Directory.CreateDirectory(folder);
+        // Every wait below uses this token, so a stuck step fails the run after four minutes.
+        using var deadline = new CancellationTokenSource(TimeSpan.FromMinutes(4));
+        Root.Language = App.SmokeLanguage ?? "en";
+        // The UI culture is set to match Root.Language so culture-dependent text follows the
+        // chosen smoke language.
+        System.Globalization.CultureInfo.CurrentUICulture = System.Globalization.CultureInfo.GetCultureInfo(Root.Language);
+        Root.RequestedTheme = Microsoft.UI.Xaml.ElementTheme.Light;
+        ApplyStaticText();
+        // The current tab is kept before two more tabs are created; the checks later rely on which
+        // tab is which.
+        var first = _active;
+        var second = await CreateTabAsync();
+        var home = await CreateTabAsync();
+        async Task Capture(string name)
+        {
+            var shot = new Microsoft.UI.Xaml.Media.Imaging.RenderTargetBitmap();
+            await shot.RenderAsync(Root);
+            var pixels = await shot.GetPixelsAsync();
+            var directory = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetFullPath(folder));
+            // The .fresh.png suffix and ReplaceExisting let reruns overwrite earlier shots.
+            var file = await directory.CreateFileAsync($"{name}.fresh.png", Windows.Storage.CreationCollisionOption.ReplaceExisting);
+            using var stream = await file.OpenAsync(Windows.Storage.FileAccessMode.ReadWrite);
+            var encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, stream);
+            // The pixel buffer is read as premultiplied BGRA8 and written at 96 DPI.
+            encoder.SetPixelData(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, (uint)shot.PixelWidth, (uint)shot.PixelHeight, 96, 96, pixels.ToArray()); await encoder.FlushAsync();
+        }
+        async Task WaitForMarker(string name)
+        {
+            // Polls every 100 ms; the deadline ends the wait by throwing from Task.Delay.
+            while (!File.Exists(Path.Combine(folder, name)))
+                await Task.Delay(100, deadline.Token);
+        }
+        await Capture("new-tab");
+        // A fresh profile shows four default shortcuts and a logo at least 60 px wide.
+        if (HomeLayer.Visibility != Microsoft.UI.Xaml.Visibility.Visible || HomeBookmarks.Items.Count != 4 || HomeLogo.ActualWidth < 60) throw new InvalidDataException("Missing default home shortcuts or logo");
+        SelectTab(first);
+        var browser = first.WebView.CoreWebView2;
+        HomeSearch.Text = "https://example.com/";
+        await NavigateAndWait(browser, () => NavigateActive(HomeSearch.Text), deadline.Token);
+        if (!browser.DocumentTitle.Contains("Example Domain", StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("Unexpected example.com document");
+        await Capture("example");
+        SelectTab(second);
+        // HomeSearch.Text still holds the example.com address from the first tab.
+        await NavigateAndWait(second.WebView.CoreWebView2, () => NavigateActive(HomeSearch.Text), deadline.Token);
+        OnToggleBookmark(this, new());
+        // The message bar is closed so it does not cover the bookmark bar in the capture.
+        MessageBar.IsOpen = false;
+        if (BookmarkScroll.Visibility != Microsoft.UI.Xaml.Visibility.Visible || BookmarkBar.Children.Count != 1) throw new InvalidDataException("Bookmark bar did not follow star");
+        // The translation bubble is only expected under zh-Hans.
+        if (Root.Language == "zh-Hans")
+        {
+            while (TranslationBubble.Visibility != Microsoft.UI.Xaml.Visibility.Visible)
+                await Task.Delay(100, deadline.Token);
+            await Capture("translation");
+            HideTranslation();
+        }
+        await Capture("bookmark-bar");
+        SelectTab(home);
+        // The home tab must now show two shortcuts instead of the four seen at start.
+        if (HomeBookmarks.Items.Count != 2) throw new InvalidDataException("Local shortcuts missing");
+        await Capture("main");
+        ShowSettings();
+        if (!OverlayBody.Children.OfType<Microsoft.UI.Xaml.Controls.ToggleSwitch>().Any(t => Equals(t.Header, L10n.Get("AiControl"))) ||
+            !OverlayBody.Children.OfType<Microsoft.UI.Xaml.Controls.Button>().Any(b => Equals(b.Content, L10n.Get("MoreSettings"))))
+            throw new InvalidDataException("AI control or advanced settings is missing");
+        await Capture("settings");
+        ShowMoreSettings();
+        // More settings must show four groups, with the sensitive-action prompt off by default.
+        if (OverlayBody.Children.OfType<Microsoft.UI.Xaml.Controls.Border>().Count() != 4 ||
+            !OverlayBody.Children.OfType<Microsoft.UI.Xaml.Controls.ToggleSwitch>().Any(t => Equals(t.Header, L10n.Get("AiSensitive")) && !t.IsOn))
+            throw new InvalidDataException("Advanced settings groups or default sensitive action setting is missing");
+        HideOverlay();
+        OnToggleAi(this, new());
+        // Opening the AI space with no connected clients must keep the home tab active.
+        if (AiLayer.Visibility != Microsoft.UI.Xaml.Visibility.Visible || _active != home || App.CurrentApp.ConnectedClients.Count != 0)
+            throw new InvalidDataException("Empty AI space hid the current tab");
+        await Capture("ai-idle");
+        OnToggleAi(this, new());
+        if (Root.Language == "zh-Hans")
+        {
+            Root.RequestedTheme = Microsoft.UI.Xaml.ElementTheme.Dark;
+            await Capture("dark");
+            Root.RequestedTheme = Microsoft.UI.Xaml.ElementTheme.Light;
+        }
+        // Writing the port file lets an outside client connect; the run then waits for that
+        // client's mcp.passed marker.
+        File.WriteAllText(Path.Combine(folder, "mcp.port"), App.CurrentApp.Mcp.Port.ToString());
+        await WaitForMarker("mcp.passed");
+        OnToggleAi(this, new());
+        // After the client ran, every visible tab must belong to "Hop CI" and its read_page call
+        // must appear in the activity text.
+        if (!_aiSpace || AiLayer.Visibility != Microsoft.UI.Xaml.Visibility.Visible || AiTitle.Text != L10n.Get("AiActivityTitle") ||
+            !App.CurrentApp.ConnectedClients.Contains("Hop CI") || !AiActivity.Text.Contains("Hop CI") ||
+            !AiActivity.Text.Contains("read_page") || VisibleTabs().Any(t => t.Owner == null || t.OwnerName != "Hop CI") || StopAiButton.Visibility != Microsoft.UI.Xaml.Visibility.Visible)
+            throw new InvalidDataException("Missing localized AI activity or workspace tab group");
+        await Capture("ai-sidebar");
+        OnToggleSpace(this, new());
+        // Leaving the AI space must bring back the home tab and hide every assistant-owned tab.
+        if (_active != home || VisibleTabs().Any(t => t.Owner != null))
+            throw new InvalidDataException("User tab was not restored after leaving AI space");
+        Close();
+    }
+
+    private static string StudioTitle(string studio) => studio switch
+    {
+        "job" => "JobStudio",
+        "creator" => "CreatorStudio",
+        "commerce" => "CommerceStudio",
+        "developer" => "DeveloperStudio",
+        _ => throw new ArgumentException("Unknown workbench.")
+    };
+
+    internal void ShowJobReminder(string message) => ShowMessage(message, false);
+
+    private async Task OpenStudioPage(string url)
+    {
+        var page = WebAddress.Parse(url)?.Url;
+        if (page is null)
+        {
+            ShowMessage(L10n.Get("InvalidAddress"), true);
+            return;
+        }
+        // If no tab is created the overlay stays open and nothing is navigated.
+        if (await CreateTabAsync() is null) return;
+        HideOverlay();
+        NavigateActive(page);
+    }
+
+    /// <summary>
+    /// Fields preview the projection on every edit; the returned function parses again at save
+    /// time, so parse errors reach the caller then.
+    /// </summary>
+    private static Func<CommerceListing> AddCommerceFields(
+        Microsoft.UI.Xaml.Controls.StackPanel editor,
+        CommerceListing? listing)
+    {
+        var sku = new Microsoft.UI.Xaml.Controls.TextBox { Header = "SKU", MaxLength = 120, Text = listing?.Sku ?? "" };
+        var currency = new Microsoft.UI.Xaml.Controls.TextBox
+        {
+            Header = L10n.Get("CommerceCurrency"), MaxLength = 3, Text = listing?.Currency ?? ""
+        };
+        var price = new Microsoft.UI.Xaml.Controls.TextBox
+        {
+            Header = L10n.Get("CommerceUnitPrice"), MaxLength = 24, Text = listing?.UnitPrice.ToString() ?? ""
+        };
+        var cost = new Microsoft.UI.Xaml.Controls.TextBox
+        {
+            Header = L10n.Get("CommerceUnitCost"), MaxLength = 24, Text = listing?.UnitCost.ToString() ?? ""
+        };
+        var stock = new Microsoft.UI.Xaml.Controls.TextBox
+        {
+            Header = L10n.Get("CommerceStock"), MaxLength = 8, Text = listing?.Stock.ToString() ?? ""
+        };
+        var fields = new[] { sku, currency, price, cost, stock };
+        foreach (var field in fields) editor.Children.Add(field);
+        var result = Body("");
+        editor.Children.Add(result);
+        void Refresh()
+        {
+            try
+            {
+                // While typing, parse errors show in the result text instead of being thrown.
+                var value = CommerceListing.Parse(sku.Text, currency.Text, price.Text, cost.Text, stock.Text);
+                result.Text = L10n.Format("CommerceProjection", value.Currency,
+                    value.Revenue.ToString("N2"), value.GrossProfit.ToString("N2"), value.ProfitMargin);
+            }
+            catch (Exception ex) when (ex is ArgumentException or FormatException) { result.Text = ex.Message; }
+        }
+        foreach (var field in fields) field.TextChanged += (_, _) => Refresh();
+        Refresh();
+        return () => CommerceListing.Parse(sku.Text, currency.Text, price.Text, cost.Text, stock.Text);
+    }
+
+    private void ShowStudio(string studio, string? selected = null)
+    {
+        // Private windows never show a studio.
+        if (_private) return;
+        ShowOverlayPanel(PanelKind.Studio, StudioTitle(studio));
+        var store = App.CurrentApp.Studios;
+        IReadOnlyList<StudioRecord> records;
+        // If listing fails only the error text is shown, without the record picker or editor.
+        try { records = store.List(studio); }
+        catch (Exception) { OverlayBody.Children.Add(Body(L10n.Get("OperationFailed"))); return; }
+        if (studio == "commerce")
+        {
+            var totals = StudioReports.Inventory(records);
+            foreach (var total in totals)
+                OverlayBody.Children.Add(Body(L10n.Format("CommerceProjection", total.Currency,
+                    total.Revenue.ToString("N2"), total.GrossProfit.ToString("N2"))));
+        }
+        if (studio == "creator")
+            OverlayBody.Children.Add(ActionButton("CreatorCopyCsv", () =>
+                CopyStudioText(StudioReports.CreatorCsv(store.List("creator").Take(100)))));
+        var entries = new Microsoft.UI.Xaml.Controls.ComboBox
+        {
+            Header = L10n.Get("StudioRecords"), HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch
+        };
+        // Item 0 is the new-record entry, so record i sits at index i + 1.
+        entries.Items.Add(new Microsoft.UI.Xaml.Controls.ComboBoxItem { Content = L10n.Get("StudioNew") });
+        foreach (var record in records)
+            entries.Items.Add(new Microsoft.UI.Xaml.Controls.ComboBoxItem
+            {
+                Content = record.Title + " · " + L10n.Get("StudioState_" + record.State) + (record.Due is { } due ? " · " + due.ToLocalTime().ToString("g") : ""),
+                Tag = record
+            });
+        OverlayBody.Children.Add(entries);
+        var editor = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 8 };
+        OverlayBody.Children.Add(editor);
+        entries.SelectionChanged += (_, _) =>
+        {
+            editor.Children.Clear();
+            // Choosing the new-record entry passes a null record to the editor.
+            if (entries.SelectedItem is not Microsoft.UI.Xaml.Controls.ComboBoxItem { Tag: StudioRecord record }) record = null!;
+            // After a save the panel is rebuilt from a fresh list, reselecting the record at the
+            // same position.
+            AddStudioFields(editor, studio, record, () => ShowStudio(studio, store.List(studio)[entries.SelectedIndex - 1].Id));
+        };
+        // An unknown or missing id gives -1, which selects the new-record entry.
+        var index = selected is null ? -1 : Array.FindIndex(records.ToArray(), r => r.Id == selected);
+        entries.SelectedIndex = index + 1;
+    }
+
+    private static void CopyStudioText(string text)
+    {
+        var package = new DataPackage();
+        package.SetText(text);
+        Clipboard.SetContent(package);
+    }
+
+    private void AddCreatorMetrics(Microsoft.UI.Xaml.Controls.StackPanel editor, StudioRecord record)
+    {
+        // Fields start from the last recorded metrics, or empty when none exist.
+        var views = Field("CreatorViews", record.Metrics?.Views);
+        var likes = Field("CreatorLikes", record.Metrics?.Likes);
+        var comments = Field("CreatorComments", record.Metrics?.Comments);
+        // Shows when the metrics were last observed, in local time.
+        var status = Body(record.Metrics?.ObservedAt.ToLocalTime().ToString("g") ?? "");
+        editor.Children.Add(ActionButton("CreatorSaveMetrics", () =>
+        {
+            try
+            {
+                App.CurrentApp.Studios.RecordMetrics(
+                    record.Id, CreatorMetrics.Parse(views.Text, likes.Text, comments.Text, DateTimeOffset.UtcNow));
+                ShowMessage(L10n.Get("StudioSaved"));
+                // The panel is reopened on the same record so the saved values show; parse errors
+                // stay in the status line instead.
+                ShowStudio("creator", record.Id);
+            }
+            catch (Exception ex) when (ex is ArgumentException or FormatException) { status.Text = ex.Message; }
+        }));
+        editor.Children.Add(status);
+    }
+}
