@@ -382,7 +382,7 @@ namespace Hop
             AddItem(menu, "NewTab", () => _ = CreateTabAsync(select: true));
             AddItem(menu, "NewPrivateWindow", () => App.CurrentApp.OpenWindow(true));
             AddItem(menu, "Bookmarks", ShowBookmarks);
-            AddItem(menu, "History", () => _ = ShowHistory());
+            AddItem(menu, "History", () => ShowHistory());
             AddItem(menu, "Downloads", ShowDownloads);
             AddItem(menu, "ReaderMode", () => _ = OpenReaderAsync());
             // Private windows get no AI or studio entries.

@@ -253,7 +253,7 @@ public sealed partial class MainWindow : Window
         AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "Hop.ico"));
         Root.ActualThemeChanged += (_, _) => UpdateCaptionTheme();
         Closed += OnWindowClosed;
-        Root.Loaded += (_, _) => _ = StartAsync();
+        Root.Loaded += (_, _) => _ = ShowStartupAsync();
         AppWindow.Resize(new SizeInt32(1120, 760));
     }
 
@@ -365,7 +365,7 @@ public sealed partial class MainWindow : Window
         if (!IsWeb(tab.Url)) HomeSearch.Focus(FocusState.Programmatic);
     }
 
-    void CloseTab(BrowserTab tab, bool allowEmpty)
+    void CloseTab(BrowserTab tab, bool allowEmpty = false)
     {
         if (!_tabs.Contains(tab)) return;
         var index = _tabs.IndexOf(tab);

@@ -38,7 +38,7 @@ public sealed partial class MainWindow
     }
 
     // タブを作ってタブ列へ差し込む。owner 付きのタブには印刷要求の橋渡しと注入スクリプトを仕込む。
-    private async Task<BrowserTab?> CreateTabAsync(string? owner, string? ownerName, bool select)
+    private async Task<BrowserTab?> CreateTabAsync(bool select = true, string? owner = null, string? ownerName = null)
     {
         if (_environment == null)
         {

@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             }
             else if (!_private)
             {
-                StartUpdateChecks();
+                CheckForUpdates();
             }
         }
         catch (Exception ex)

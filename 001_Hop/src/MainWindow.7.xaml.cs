@@ -62,7 +62,7 @@ public sealed partial class MainWindow : Window
                     WindowsRelease? latest = null;
                     for (var page = 1; ; page++)
                     {
-                        using var request = Request(new Uri($"https://api.github.com/repos/example-owner/hop/releases?per_page=100&page={page}"));
+                        using var request = Request(new Uri($"{WindowsRelease.Feed}?per_page=100&page={page}"));
                         using var response = await Updates.SendAsync(request, token);
                         response.EnsureSuccessStatusCode();
                         using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token));

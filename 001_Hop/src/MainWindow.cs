@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Encodings.Web;
 using Hop.Core;
-using Hop.Core.Interop;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.Web.WebView2.Core;
@@ -21,20 +20,13 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
 
     private const string World = "Hop.Agent";
 
-    private static readonly Lazy<string> Guard = new(() => Asset("runtime-guard.js"));
-    private static readonly Lazy<string> PageFunction = new(() => Asset("page-function.js"));
     private const string JobOwner = "Hop Job Studio";
-    private static readonly Lazy<string> JobScript = new(() => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Job", "job-add.user.js")));
-    private static readonly JsonSerializerOptions JobJson = new() { PropertyNameCaseInsensitive = true };
     private CancellationTokenSource? _jobChat;
     private string? _jobStarter;
     private const int HistoryDisplayLimit = 500;
 
-    private static readonly Lazy<HomeSiteCatalog> SuggestedSites = new(() => HomeSiteCatalog.Load(Currents.Files.ReadPackageText("Assets/home-sites.json") ?? "{}"));
     private CancellationTokenSource? _draftWork;
 
-    private static readonly Lazy<string> TranslationScript = new(() => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Translation", "selection-translate-plus.user.js")));
-    private static readonly HttpClient Updates = new() { Timeout = TimeSpan.FromSeconds(15) };
     private WindowsRelease? _release;
 
     [System.Runtime.InteropServices.DllImport("dwmapi.dll")]
@@ -51,63 +43,6 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     private bool _aiOpen;
     private PanelKind _panel;
     private string? _readerScript;
-
-    private Grid Root = new();
-    private Grid TitleBar = new();
-    private Grid Toolbar = new();
-    private ColumnDefinition AiColumn = new();
-    private Grid AiLayer = new();
-    private TextBlock AiTitle = new();
-    private StackPanel JobChatPanel = new();
-    private TextBlock AiActivity = new();
-    private TextBlock JobChatStatus = new();
-    private Button JobChatStop = new();
-    private TextBlock AiClientStatus = new();
-    private TextBlock AiStatus = new();
-    private Grid DocumentHost = new();
-    private Grid HomeLayer = new();
-    private Grid ErrorLayer = new();
-    private Grid OverlayLayer = new();
-    private Border TranslationBubble = new();
-    private InfoBar MessageBar = new();
-    private StackPanel TranslationOptions = new();
-    private Grid OverlayTools = new();
-    private ListView OverlayList = new();
-    private ScrollViewer OverlayScroll = new();
-    private StackPanel OverlayBody = new();
-    private TextBox OverlaySearch = new();
-    private Button OverlayExtra = new();
-    private TextBlock OverlayTitle = new();
-    private Button OverlayClose = new();
-    private TextBlock ErrorTitle = new();
-    private TextBlock ErrorBody = new();
-    private Button RetryButton = new();
-    private GridView HomeBookmarks = new();
-    private Button HomeSitesButton = new();
-    private TextBox HomeSearch = new();
-    private Image HomeLogo = new();
-    private TextBlock HomeTitle = new();
-    private TextBlock HomeHint = new();
-    private ScrollViewer BookmarkScroll = new();
-    private ProgressBar LoadingBar = new();
-    private StackPanel BookmarkBar = new();
-    private Button BackButton = new();
-    private Button ForwardButton = new();
-    private Button ReloadButton = new();
-    private Button BookmarkButton = new();
-    private Button ReaderButton = new();
-    private Button UpdateButton = new();
-    private Button MenuButton = new();
-    private Button AiSpaceButton = new();
-    private Button AiButton = new();
-    private Button StopAiButton = new();
-    private TextBox AddressBox = new();
-    private Button TranslateButton = new();
-    private ColumnDefinition CaptionSpacer = new();
-    private Button NewTabButton = new();
-    private Border PrivateMark = new();
-    private TextBlock PrivateMarkText = new();
-    private StackPanel TabStrip = new();
 
     /// <summary>
     /// Newest entry first. The list is capped at 100, so adding a 101st drops the oldest.
@@ -146,7 +81,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             return;
         }
 
-        (await CreateTabAsync(switchTo: true))?.WebView.CoreWebView2.Navigate(url);
+        (await CreateTabAsync(select: true))?.WebView.CoreWebView2.Navigate(url);
     }
 
     private bool _aiSpace;
@@ -188,7 +123,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         // ToArray takes a snapshot, because CloseTab changes _tabs during the loop.
         foreach (var tab in _tabs.Where(tab => tab.Owner == worker).ToArray())
         {
-            CloseTab(tab, switchToRemaining: true);
+            CloseTab(tab, true);
         }
     }
 
@@ -248,7 +183,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 var url = tool == "search"
                     ? SearchEngines.Parse(App.CurrentApp.Store.Settings.SearchEngine, App.CurrentApp.Region).Search((string)args["query"]!)
                     : ValidUrl(args);
-                var created = await CreateTabAsync(switchTo: true, owner: owner, ownerName: ownerName) ?? throw new InvalidOperationException("Tab limit reached");
+                var created = await CreateTabAsync(select: true, owner: owner, ownerName: ownerName) ?? throw new InvalidOperationException("Tab limit reached");
                 // The new tab stays open even if cancellation arrives here.
                 token.ThrowIfCancellationRequested();
                 HideOverlay();
@@ -306,7 +241,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 // with no AI owner.
                 if (_tabs.Count == 0)
                 {
-                    await CreateTabAsync(switchTo: true);
+                    await CreateTabAsync(select: true);
                 }
 
                 return "Closed";

@@ -18,8 +18,6 @@ using Microsoft.UI.Input;
 using Microsoft.Web.WebView2.Core;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using Win32UiThreads = global::Windows.Win32.System.Threading;
-using Win32Windows = global::Windows.Win32.UI.WindowsAndMessaging;
 using WinRT.Interop;
 using Windows.Graphics;
 using Windows.System;
