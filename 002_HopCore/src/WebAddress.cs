@@ -242,8 +242,12 @@ public sealed record WebAddress(string Scheme, string Host, int? Port, string Su
             }
             else
             {
-                // Escaped per UTF-8 byte: "é" becomes "%C3%A9", and '"' becomes "%22".
-                foreach (var octet in Encoding.UTF8.GetBytes(character.ToString()))
+                // Escaped per UTF-8 byte of the whole rune: "é" becomes "%C3%A9", '"' becomes
+                // "%22", and a surrogate pair such as an emoji gives its four bytes. A lone
+                // surrogate decodes as U+FFFD.
+                Rune.DecodeFromUtf16(suffix.AsSpan(index), out var rune, out var consumed);
+                index += consumed - 1;
+                foreach (var octet in Encoding.UTF8.GetBytes(rune.ToString()))
                 {
                     builder.Append('%').Append(octet.ToString("X2", CultureInfo.InvariantCulture));
                 }
