@@ -186,7 +186,7 @@ public partial class App
             // after control is turned off.
             _approval!.InvalidatePending();
             Mcp.Dispose();
-            _ = _protocol!.ResetSessions();
+            _protocol!.ResetSessions();
             foreach (var tab in _windows.Where(window => !window.PrivateBrowsing)) tab.StopAgentWork();
         }
         foreach (var tab in _windows.Where(window => !window.PrivateBrowsing)) tab.RefreshConnections();
@@ -205,7 +205,7 @@ public partial class App
     internal void RevokeAiApproval()
     {
         _approval!.Revoke();
-        _ = _protocol!.ResetSessions();
+        _protocol!.ResetSessions();
         foreach (var tab in _windows.Where(window => !window.PrivateBrowsing)) tab.StopAgentWork();
     }
 
@@ -451,13 +451,13 @@ public partial class App
         var now = DateTimeOffset.UtcNow;
         switch (WeChatTasks.Classify(message.Text))
         {
-            case WeChatCommand.Ignore: return;
-            case WeChatCommand.Oversized: await _weChat.Send(active, L10n.Get("WeChatTaskTooLong"), token); return;
-            case WeChatCommand.Cancel: StopWeChatTask(); return;
-            case WeChatCommand.ApplicationCount:
+            case WeChatCommand.Empty: return;
+            case WeChatCommand.TooLong: await _weChat.Send(active, L10n.Get("WeChatTaskTooLong"), token); return;
+            case WeChatCommand.Stop: StopWeChatTask(); return;
+            case WeChatCommand.ApplicationsToday:
                 await _weChat.Send(active, L10n.Format("WeChatApplicationsToday", Studios.ApplicationsToday(now)), token);
                 return;
-            case WeChatCommand.Messages:
+            case WeChatCommand.RepliesToday:
                 var messages = JobMessages.Today(now);
                 // Drops positions with private data, removes duplicates, keeps at most 8, and
                 // strips control runes, cutting each to 60 runes. With 12 distinct positions the

@@ -17,6 +17,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Windows.ApplicationModel.Resources;
+using QRCoder;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
 using Windows.Storage.Pickers;
@@ -158,6 +159,63 @@ public sealed partial class MainWindow : Window, IComponentConnector
             // is released.
             token.Cancel();
             await generation;
+        }
+        finally
+        {
+            _aiDialogs.Release();
+        }
+    }
+
+    // Pairs inside the open dialog: the QR code to scan, the phone's progress, then the outcome.
+    // Closing the dialog cancels the token, and pairing then ends without a word.
+    private async Task GenerateWeChatCodeAsync(App app, Image image, TextBlock status, Button done, ContentDialog dialog, CancellationToken token)
+    {
+        try
+        {
+            await app.ConnectWeChat(async content =>
+            {
+                using var png = new PngByteQRCode(QRCodeGenerator.GenerateQrCode(content, QRCodeGenerator.ECCLevel.M));
+                var bitmap = new BitmapImage();
+                using var stream = new MemoryStream(png.GetGraphic(8)).AsRandomAccessStream();
+                await bitmap.SetSourceAsync(stream);
+                image.Source = bitmap;
+                image.Visibility = Visibility.Visible;
+                status.Text = L10n.Get("WeChatScan");
+            }, key => status.Text = L10n.Get(key), token);
+            image.Visibility = Visibility.Collapsed;
+            status.Text = L10n.Get(app.WeChatStatus);
+            // Once paired there is nothing left to cancel; the done button closes the dialog.
+            dialog.CloseButtonText = "";
+            done.Visibility = Visibility.Visible;
+        }
+        catch (Exception) when (token.IsCancellationRequested) { }
+        catch (Exception)
+        {
+            image.Visibility = Visibility.Collapsed;
+            status.Text = L10n.Get("WeChatPairFailed");
+        }
+    }
+
+    // The one question put to the person for AI work: approving this machine, a sensitive page
+    // action, a deletion. Only the allow button says yes; the token closes the dialog as a no.
+    internal async Task<bool> ConfirmAI(string message, CancellationToken token)
+    {
+        var dialog = new ContentDialog
+        {
+            Content = Body(message),
+            PrimaryButtonText = L10n.Get("AiAllow"),
+            CloseButtonText = L10n.Get("Cancel"),
+            XamlRoot = Root.XamlRoot
+        };
+        // Only one AI dialog runs at a time; a token cancelled while waiting throws
+        // OperationCanceledException.
+        await _aiDialogs.WaitAsync(token);
+        try
+        {
+            // The token may be cancelled off the UI thread (an MCP request ending), so the dialog
+            // is hidden through the dispatcher.
+            using var registration = token.Register(() => DispatcherQueue.TryEnqueue(() => dialog.Hide()));
+            return await dialog.ShowAsync() == ContentDialogResult.Primary && !token.IsCancellationRequested;
         }
         finally
         {

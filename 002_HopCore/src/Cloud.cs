@@ -11,14 +11,20 @@ public sealed class BackgroundModel(HttpClient http) {
     public const string DeepSeekDefault = "deepseek-flash"; // wire default for the legacy sentinel
     /// <summary>Old stored sentinel, mapped to DeepSeekDefault on the wire only (see WireModel); the stored value is never rewritten.</summary>
     internal const string LegacyDeepSeekModel = "deepseek-v4.1-flash";
+    /// The provider whose endpoint the person types in.
+    public const string CustomId = "custom";
     public static Uri Endpoint(CloudProvider provider, string custom) {
-        string raw = provider.Id == "custom" ? custom.Trim() : provider.Endpoint;
-        // A query or fragment would end up after the appended path, so these are rejected along
-        // with credentials and non-HTTPS schemes.
-        if (!Uri.TryCreate(raw, UriKind.Absolute, out Uri? uri) || uri.Scheme != "https" || uri.UserInfo.Length > 0 || uri.Query.Length > 0 || uri.Fragment.Length > 0) throw new ArgumentException("Invalid HTTPS API endpoint.");
+        string raw = provider.Id == CustomId ? custom.Trim() : provider.Endpoint;
+        Uri uri = Checked(raw) ?? throw new ArgumentException("Invalid HTTPS API endpoint.");
         string url = uri.AbsoluteUri.TrimEnd('/');
         return new Uri(url.EndsWith("/chat/completions", StringComparison.Ordinal) ? url : url + "/chat/completions");
     }
+    /// Endpoint's rules without throwing, for the settings form.
+    public static bool TryValidateEndpoint(string endpoint) => Checked(endpoint) != null;
+    // A query or fragment would end up after the appended path, so these are rejected along
+    // with credentials and non-HTTPS schemes.
+    static Uri? Checked(string raw) =>
+        Uri.TryCreate(raw, UriKind.Absolute, out Uri? uri) && uri.Scheme == "https" && uri.UserInfo.Length == 0 && uri.Query.Length == 0 && uri.Fragment.Length == 0 ? uri : null;
     /// True for DeepSeek's official API only, with or without the /v1 path segment.
 #pragma warning disable S1067, CA1508
     static bool OfficialDeepSeek(Uri endpoint) => endpoint.AbsoluteUri == "https://api.deepseek.com/chat/completions"
@@ -56,7 +62,7 @@ public sealed class BackgroundModel(HttpClient http) {
         new CloudProvider("ark", "豆包 · Ark", "https://ark.cn-beijing.volces.com/api/v3", ""),
         new CloudProvider("glm", "智谱 GLM", "https://open.bigmodel.cn/api/paas/v4", ""),
         new CloudProvider("openai", "OpenAI", "https://api.openai.com/v1", ""),
-        new CloudProvider("custom", "", "", "")];
+        new CloudProvider(CustomId, "", "", "")];
 }
 /// Public-suffix registrable domains from PSL text. Site identity only, not origin security.
 public sealed class SiteDomains {
