@@ -209,7 +209,7 @@ public partial class App
         foreach (var tab in _windows.Where(window => !window.PrivateBrowsing)) tab.StopAgentWork();
     }
 
-    internal async Task<string> RequestJobReply(StudioRecord record, string incoming, CancellationToken token)
+    internal async Task<string?> RequestJobReply(StudioRecord record, string incoming, CancellationToken token)
     {
         // Returns null unless the listener is up, this machine is approved, and the current client
         // maps to a runnable agent.
@@ -574,7 +574,8 @@ public partial class App
 
     public Task EnsureBlockerAsync() => _blockerLoad ??= LoadBlockerAsync();
 
-    // Clears history and site preferences and keeps every open window on its current page.
+    // Clears history and site preferences; each normal window then clears the WebView2 profile
+    // they share and stays on its current page.
     async public Task ClearBrowsingDataAsync()
     {
         Store.ClearHistory();

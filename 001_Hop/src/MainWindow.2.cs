@@ -43,7 +43,7 @@ public sealed partial class MainWindow: Window
                 var results = await DevTools(core, "DOM.getSearchResults", new { searchId, fromIndex = offset, toIndex = end });
                 var objects = (System.Text.Json.Nodes.JsonArray)results["nodeIds"]!;
                 var reads = objects.Select(async id => {
-                    var remote = await DevTools(core, "DOM.resolveNode", new { backendNodeId = (int)id!, executionContextId = context, objectGroup = group });
+                    var remote = await DevTools(core, "DOM.resolveNode", new { nodeId = (int)id!, executionContextId = context, objectGroup = group });
                     return (object)new { objectId = (string)remote["object"]!["objectId"]! };
                 });
                 var audited = await System.Threading.Tasks.Task.WhenAll(reads);
@@ -53,7 +53,7 @@ public sealed partial class MainWindow: Window
                     new { value = url }, .. audited];
                 var called = await DevTools(core, "Runtime.callFunctionOn", new {
                     executionContextId = context, functionDeclaration = PageFunction.Value,
-                    awaitPromise = true, arguments = args
+                    returnByValue = true, awaitPromise = true, arguments = args
                 });
                 // A thrown page exception or a result that is not an array fails the whole audit
                 // instead of returning partial masks.
@@ -182,7 +182,9 @@ public sealed partial class MainWindow: Window
         // item then.
         provider.SelectedIndex = System.Math.Max(0, System.Array.IndexOf(providers, CurrentProvider(settings)));
         var model = new TextBox { Header = L10n.Get("AiModel"), MaxLength = 160, Text = settings.ModelFor(CurrentProvider(settings).Id) };
-        var endpoint = new TextBox { Header = L10n.Get("AiEndpoint"), MaxLength = 1024, IsSpellCheckEnabled = false };
+        // Read-only until the first UpdateEndpoint, so the empty box is never kept as the custom
+        // address.
+        var endpoint = new TextBox { Header = L10n.Get("AiEndpoint"), MaxLength = 1024, IsSpellCheckEnabled = false, IsReadOnly = true };
         var customAddress = settings.AiEndpoint;
         var key = new PasswordBox { Header = L10n.Get("AiKey"), MaxLength = 4096 };
         var status = Body("");
@@ -190,7 +192,9 @@ public sealed partial class MainWindow: Window
         {
             var selected = provider.SelectedItem is ComboBoxItem item ? item.Tag as CloudProvider : null;
             var custom = selected?.Id == BackgroundModel.CustomId;
-            if (!custom) customAddress = endpoint.Text;
+            // The box holds the custom address only while it is editable, that is while the
+            // previous choice was the custom provider.
+            if (!endpoint.IsReadOnly) customAddress = endpoint.Text;
             endpoint.Text = custom ? customAddress : (selected?.Endpoint ?? "");
             // Only the custom provider's endpoint is editable; preset providers show their fixed
             // endpoint read-only.

@@ -342,7 +342,7 @@ namespace Hop
             UpdateChrome();
         }
 
-        private void OnReader(object sender, RoutedEventArgs e) => _ = OpenReaderAsync();
+        private void OnReader(object sender, RoutedEventArgs e) => _ = ShowReaderAsync();
 
         private void OnToggleSpace(object sender, RoutedEventArgs e)
         {
@@ -384,7 +384,7 @@ namespace Hop
             AddItem(menu, "Bookmarks", ShowBookmarks);
             AddItem(menu, "History", () => ShowHistory());
             AddItem(menu, "Downloads", ShowDownloads);
-            AddItem(menu, "ReaderMode", () => _ = OpenReaderAsync());
+            AddItem(menu, "ReaderMode", () => _ = ShowReaderAsync());
             // Private windows get no AI or studio entries.
             if (!_private)
             {

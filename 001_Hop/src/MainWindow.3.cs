@@ -13,8 +13,15 @@ public sealed partial class MainWindow
     /// Returns null for tool names not handled here; every handled tool returns a JSON string or
     /// throws.
     /// </summary>
-    private async Task<string> RunApplicationTool(string ownerId, string owner, string tool, JsonObject args, CancellationToken token)
+    private async Task<string?> RunApplicationTool(string ownerId, string owner, string tool, JsonObject args, CancellationToken token)
     {
+        string? Str(string key) => (string?)args[key];
+        // The person is asked in the client's name; a refusal ends the tool call.
+        async Task Approve(string key)
+        {
+            if (!await ConfirmAI(L10n.Format("AiAction", owner, L10n.Get("AppName"), L10n.Get(key)), token))
+                throw new OperationCanceledException("User declined");
+        }
         var app = App.CurrentApp;
         var settings = app.Store.Settings;
         switch (tool)
@@ -173,7 +180,9 @@ public sealed partial class MainWindow
                 // Only one job chat runs at a time; the job and link are checked first, so bad
                 // input is reported even while a chat runs.
                 if (_jobChat != null) throw new InvalidOperationException("A chat is already running.");
-                RunJobChat(job, conversation, args["send_resume"]?.GetValue<bool>() == true, ownerId);
+                // The run goes on after the tool returns; RunJobChat reports its own end in the chat
+                // panel.
+                _ = RunJobChat(job, conversation, args["send_resume"]?.GetValue<bool>() == true, ownerId);
                 return J(new { ok = true, started = true, job = job.Title });
             case "job_stop_chat":
                 // Only the client that started the chat can stop it; others get stopped=false and
@@ -385,17 +394,24 @@ public sealed partial class MainWindow
             try
             {
                 // While typing, parse errors show in the result text instead of being thrown.
-                var value = CommerceListing.Parse(sku.Text, currency.Text, price.Text, cost.Text, stock.Text);
+                var value = CommerceListing.Parse(sku.Text, currency.Text, price.Text, cost.Text, stock.Text,
+                    System.Globalization.CultureInfo.CurrentCulture);
                 result.Text = L10n.Format("CommerceProjection", value.Currency,
-                    value.Revenue.ToString("N2"), value.GrossProfit.ToString("N2"), value.ProfitMargin);
+                    value.InventoryRevenue.ToString("N2"), value.InventoryGrossProfit.ToString("N2"));
             }
             catch (Exception ex) when (ex is ArgumentException or FormatException) { result.Text = ex.Message; }
         }
         foreach (var field in fields) field.TextChanged += (_, _) => Refresh();
         Refresh();
-        return () => CommerceListing.Parse(sku.Text, currency.Text, price.Text, cost.Text, stock.Text);
+        // The boxes show the current culture's numbers, so they are read back in that culture.
+        return () => CommerceListing.Parse(sku.Text, currency.Text, price.Text, cost.Text, stock.Text,
+            System.Globalization.CultureInfo.CurrentCulture);
     }
 
+    /// <summary>
+    /// Rebuilds the whole overlay for one studio. A null or unmatched selected id renders a blank
+    /// editor, and saving that creates a new record.
+    /// </summary>
     private void ShowStudio(string studio, string? selected = null)
     {
         // Private windows never show a studio.
@@ -436,9 +452,9 @@ public sealed partial class MainWindow
             editor.Children.Clear();
             // Choosing the new-record entry passes a null record to the editor.
             if (entries.SelectedItem is not Microsoft.UI.Xaml.Controls.ComboBoxItem { Tag: StudioRecord record }) record = null!;
-            // After a save the panel is rebuilt from a fresh list, reselecting the record at the
-            // same position.
-            AddStudioFields(editor, studio, record, () => ShowStudio(studio, store.List(studio)[entries.SelectedIndex - 1].Id));
+            // After a save the panel is rebuilt from a fresh list, reselecting the saved record
+            // by its id, so a new record is selected too.
+            AddStudioFields(editor, studio, record, id => ShowStudio(studio, id));
         };
         // An unknown or missing id gives -1, which selects the new-record entry.
         var index = selected is null ? -1 : Array.FindIndex(records.ToArray(), r => r.Id == selected);
@@ -450,29 +466,5 @@ public sealed partial class MainWindow
         var package = new DataPackage();
         package.SetText(text);
         Clipboard.SetContent(package);
-    }
-
-    private void AddCreatorMetrics(Microsoft.UI.Xaml.Controls.StackPanel editor, StudioRecord record)
-    {
-        // Fields start from the last recorded metrics, or empty when none exist.
-        var views = Field("CreatorViews", record.Metrics?.Views);
-        var likes = Field("CreatorLikes", record.Metrics?.Likes);
-        var comments = Field("CreatorComments", record.Metrics?.Comments);
-        // Shows when the metrics were last observed, in local time.
-        var status = Body(record.Metrics?.ObservedAt.ToLocalTime().ToString("g") ?? "");
-        editor.Children.Add(ActionButton("CreatorSaveMetrics", () =>
-        {
-            try
-            {
-                App.CurrentApp.Studios.RecordMetrics(
-                    record.Id, CreatorMetrics.Parse(views.Text, likes.Text, comments.Text, DateTimeOffset.UtcNow));
-                ShowMessage(L10n.Get("StudioSaved"));
-                // The panel is reopened on the same record so the saved values show; parse errors
-                // stay in the status line instead.
-                ShowStudio("creator", record.Id);
-            }
-            catch (Exception ex) when (ex is ArgumentException or FormatException) { status.Text = ex.Message; }
-        }));
-        editor.Children.Add(status);
     }
 }

@@ -40,13 +40,13 @@ public sealed partial class MainWindow : Window
     void AddDeveloperSiteCheck(StackPanel editor, StudioRecord project)
     {
         if (string.IsNullOrWhiteSpace(project.Url)) return;
-        var result = Body(project.SiteCheck is null ? "" : lt(project.SiteCheck));
+        var result = Body(project.SiteCheck is null ? "" : DescribeCheck(project.SiteCheck));
         var checking = false;
         editor.Children.Add(ActionButton("DeveloperCheckSite", async () =>
         {
             if (checking) return;
             checking = true;
-            try { result.Text = lt(await App.CurrentApp.CheckProjectSite(project, _closed.Token)); }
+            try { result.Text = DescribeCheck(await App.CurrentApp.CheckProjectSite(project, _closed.Token)); }
             catch (Exception) { result.Text = L10n.Get("DeveloperCheckUnavailable"); }
             finally { checking = false; }
         }));
@@ -219,7 +219,7 @@ public sealed partial class MainWindow : Window
         OverlayBody.Children.Add(Body(L10n.Get(app.WeChatStatus)));
         OverlayBody.Children.Add(ActionButton("WeChatConnect", async () =>
         {
-            await ShowPersonalWeChatPairing(app);
+            await AiDialogAsync(app);
             if (_panel == PanelKind.Settings) ShowWeComSettings();
         }));
         OverlayBody.Children.Add(ActionButton("WeChatDisconnect", async () =>

@@ -67,6 +67,13 @@ public sealed partial class MainWindow : Window
         return Convert.ToBase64String(encoded);
     }
 
+    /// <summary>
+    /// The page's own scan (viewport and field masks), then the masks for controls that only
+    /// DevTools can reach.
+    /// </summary>
+    static async Task<(JsonNode, JsonArray)> ScreenshotStateAsync(Func<Task<JsonNode?>> scan, CoreWebView2 core, int context, long refBase, string refClient, string url, CancellationToken token) =>
+        ((await scan())!, await AuditClosedControls(core, context, refBase, refClient, url, token));
+
     async Task ShowReaderAsync()
     {
         var core = _active?.WebView.CoreWebView2;

@@ -238,10 +238,10 @@ public sealed partial class MainWindow : Window, IComponentConnector
         var documentId = tab.RefBase;
         args["refBase"] = tab.RefBase;
         args["refClient"] = tab.Owner;
-        Task<JsonNode> Run(JsonNode? previous) => AsTask(HopEngine.Command(tool, context, documentId, tab.Owner, args, url, previous));
+        Task<JsonNode> Run(JsonNode? previous) => CallPageFunction(core, context, tool, args, previous, url);
         if (tool == "upload_file")
         {
-            return await UploadFile(tab, args, context, token);
+            return await PerformAiAction(tab, context, args, token);
         }
         // A missing mode is allowed; any other mode than visual is rejected.
         if (tool == "screenshot" && (string?)args["mode"] is string mode && mode != "visual")
@@ -250,10 +250,10 @@ public sealed partial class MainWindow : Window, IComponentConnector
         }
         if (tool == "screenshot")
         {
-            // Run reads tool when it is called, so this rename changes the command sent to
-            // HopEngine.
+            // Run reads tool when it is called, so this rename changes the op sent to the page
+            // function.
             tool = "windows_audit_viewport";
-            return await LiveScreenshot(core, () => Run(null), context, documentId, tab.Owner, url, token);
+            return await ScreenshotAsync(async () => await Run(null), core, context, documentId, tab.Owner!, url, token);
         }
         if (tool == "print_pdf")
         {
@@ -263,7 +263,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             args["requireHTML"] = true;
             tool = "screenshot";
             var capture = await Run(null);
-            return await PrintFilteredPage(capture, token, tab.DownloadFolder);
+            return await ExportPdfAsync(capture, token, tab.DownloadFolder);
         }
         var result = await Run(null);
         if (tool == "wait_for")
@@ -308,5 +308,21 @@ public sealed partial class MainWindow : Window, IComponentConnector
         }
         token.ThrowIfCancellationRequested();
         return JsonSerializer.Serialize(new { ok = true, payload = result["payload"] ?? result });
+    }
+
+    /// <summary>
+    /// Runs the page function once in the tab's isolated world and hands back its result by value.
+    /// An exception thrown on the page becomes the tool's error, with the first line of its text.
+    /// </summary>
+    private static async Task<JsonNode> CallPageFunction(CoreWebView2 core, int context, string op, JsonObject args, JsonNode? approved, string url)
+    {
+        var called = await DevTools(core, "Runtime.callFunctionOn", new
+        {
+            executionContextId = context, functionDeclaration = PageFunction.Value, returnByValue = true, awaitPromise = true,
+            arguments = new object[] { new { value = op }, new { value = args }, new { value = approved }, new { value = url } }
+        });
+        if (called["exceptionDetails"] is { } failure)
+            throw new InvalidOperationException(((string?)failure["exception"]?["description"] ?? "Page action failed").Split('\n')[0]);
+        return called["result"]!["value"]!;
     }
 }

@@ -144,5 +144,26 @@ public sealed partial class MainWindow : Window
         if (_tabs.Contains(tab)) await DevTools(core, "Page.setInterceptFileChooserDialog", new { enabled = false });
         if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         return delivered!;
+
+        // The result stays a remote object, so drop mode's carrier element keeps its object id;
+        // extra is a DevTools call argument after the four fixed ones. The user gesture lets the
+        // page open the file chooser.
+        async Task<JsonNode> InvokeAI(string op, object extra)
+        {
+            var called = await DevTools(core, "Runtime.callFunctionOn", new
+            {
+                executionContextId = context, functionDeclaration = PageFunction.Value, awaitPromise = true, userGesture = true,
+                arguments = new object[] { new { value = op }, new { value = pageArgs }, new { value = (object?)null }, new { value = url }, extra }
+            });
+            if (called["exceptionDetails"] is { } thrown)
+                throw new InvalidOperationException(((string?)thrown["exception"]?["description"] ?? "Page action failed").Split('\n')[0]);
+            return called["result"]!;
+        }
+
+        // Nothing is handed to a page other than the one the call began on.
+        void TransferAI()
+        {
+            if (tab.RefBase != document || core.Source != url) throw new InvalidOperationException("Page changed; call read_page again");
+        }
     }
 }

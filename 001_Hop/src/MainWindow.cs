@@ -175,7 +175,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             var owned = _tabs.Where(t => t.Owner == owner);
             if (tool == "list_tabs")
             {
-                return JsonSerializer.Serialize(owned.Select(t => new { id = t.Id, title = t.Title, url = AiWorkspace.PageAddress(t.Url), active = true }));
+                return JsonSerializer.Serialize(owned.Select(t => new { id = t.Id, title = t.Title, url = AiWorkspace.PageAddress(t.Url), active = t == _active }));
             }
 
             if (tool is "open_url" or "search")
@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
 
             if (tool == "reader_mode")
             {
-                await OpenReaderAsync();
+                await ShowReaderAsync();
                 return "{}";
             }
 
@@ -295,7 +295,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 args = new JsonObject { ["fields"] = fields };
             }
 
-            return await RunPageTool(tab, tool, args, token);
+            return await EngineToolAsync(tab, tool, args, token);
         }
         finally
         {

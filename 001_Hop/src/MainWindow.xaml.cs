@@ -61,7 +61,8 @@ public sealed partial class MainWindow
             // toggled. Private windows never add bookmarks here.
             if (!store.IsBookmarked(row.Key))
                 store.ToggleBookmark(row.Key, row.Title, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-            FillSites();
+            // The bookmark bar stays in view above the panel, so it is redrawn as on delete.
+            FillSites(); UpdateChrome();
         }
         else if (row.Kind == "download")
         {
@@ -290,7 +291,7 @@ public sealed partial class MainWindow
         var passwordsCard = SettingsCard("PasswordsTitle");
         passwordsCard.Children.Add(Body(L10n.Get("PasswordsBody")));
         var dataCard = SettingsCard("SettingsData");
-        dataCard.Children.Add(ActionButton("ClearHistory", async () => await ConfirmClearHistoryAsync()));
+        dataCard.Children.Add(ActionButton("ClearHistory", ClearHistoryAsync));
         dataCard.Children.Add(ActionButton("ClearData", ConfirmClearDataAsync));
         dataCard.Children.Add(ActionButton("Licenses", () => ShowLicenses()));
         var aboutCard = SettingsCard("About");
@@ -298,7 +299,7 @@ public sealed partial class MainWindow
         aboutCard.Children.Add(Body(L10n.Get("AboutPublisher")));
         aboutCard.Children.Add(Body(L10n.Get("AboutBody")));
         aboutCard.Children.Add(ActionButton("PrivacyPolicy", OpenPrivacyAsync));
-        aboutCard.Children.Add(ActionButton("SendFeedback", SendFeedbackAsync));
+        aboutCard.Children.Add(ActionButton("SendFeedback", FeedbackAsync));
         aboutCard.Children.Add(Body(L10n.Get("FeedbackHint")));
     }
 
@@ -326,20 +327,6 @@ public sealed partial class MainWindow
         OverlayLayer.Visibility = Visibility.Visible;
     }
 
-    private async Task OpenReaderAsync()
-    {
-        // Only a non-empty web address is sent to the reader parser.
-        if (_active?.Url is not ({ Length: > 0 } url) || !IsWeb(url)) return;
-        var result = await PageParser.ParseAsync(url, ReaderParser, _http, _active.Page.CoreWebView2);
-        // The parse result is applied through the dispatcher queue so the overlay is built on the
-        // UI thread. A null result shows an error message.
-        await DispatcherQueue.EnqueueAsync(() =>
-        {
-            if (result == null) ShowMessage(L10n.Get("ReaderFailed"), true);
-            else ShowReader(result);
-        });
-    }
-
     private void ShowReader(Article article)
     {
         _panel = PanelKind.Reader;
@@ -354,34 +341,37 @@ public sealed partial class MainWindow
         HomeLayer.Visibility = Visibility.Collapsed; ErrorLayer.Visibility = Visibility.Collapsed;
     }
 
-    private async Task ConfirmClearHistoryAsync()
-    {
-        var dialog = NewDialog(L10n.Get("ClearHistory"), L10n.Get("ConfirmClearHistory"), "StudioDangerButtonStyle", "Danger");
-        // Only the secondary result clears. Closing the dialog or choosing the other button leaves
-        // history untouched.
-        if (await dialog.ShowAsync() != ContentDialogResult.Secondary) return;
-        App.CurrentApp.Store.ClearHistory();
-        // Each tab's back/forward position is reset after the stored history is cleared.
-        foreach (var tab in _tabs) tab.History.ResetPosition();
-        PersistSoon();
-        // The history list is rebuilt only if it is the open panel, which also clears the search
-        // text.
-        if (_panel == PanelKind.History) ShowList(PanelKind.History, "History", true, "ClearHistory");
-    }
-
     private async Task ConfirmClearDataAsync()
     {
-        var dialog = NewDialog(L10n.Get("ClearData"), L10n.Get("ClearDataMessage"), "StudioDangerButtonStyle", "Clear");
-        if (await dialog.ShowAsync() != ContentDialogResult.Secondary) return;
-        App.CurrentApp.Store.ClearAllData();
-        // WebView2 cookies are cleared separately from the store's own data.
-        App.CurrentApp.Core.CookieManager.DeleteAllCookies();
-        foreach (var tab in _tabs) tab.History.ResetPosition();
-        // Only the open panel is refilled. Sites are refilled because their add buttons depend on
-        // bookmarks.
-        if (_panel == PanelKind.Downloads) FillDownloads();
-        if (_panel == PanelKind.Sites) FillSites();
-        PersistSoon();
+        var dialog = new ContentDialog
+        {
+            Title = L10n.Get("ClearData"),
+            Content = L10n.Get("ClearDataBody"),
+            PrimaryButtonText = L10n.Get("Clear"),
+            PrimaryButtonStyle = (Style)Microsoft.UI.Xaml.Application.Current.Resources["StudioDangerButtonStyle"],
+            CloseButtonText = L10n.Get("Cancel"),
+            XamlRoot = Root.XamlRoot,
+        };
+        // Any answer but the primary button, including closing the dialog, keeps the data.
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
+        await App.CurrentApp.ClearBrowsingDataAsync();
+    }
+
+    /// <summary>
+    /// The WebView2 side of ClearDataBody: history, cookies, cache, site settings and saved
+    /// passwords. Hop's own history and site settings are already gone; bookmarks, the download
+    /// list and files stay. The normal windows share one profile, so each of them clears the same
+    /// one.
+    /// </summary>
+    internal async Task AfterDataClearedAsync()
+    {
+        var profile = _tabs.Select(tab => tab.WebView.CoreWebView2).FirstOrDefault(core => core != null)?.Profile;
+        if (profile != null)
+            await profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.BrowsingHistory | CoreWebView2BrowsingDataKinds.Cookies
+                | CoreWebView2BrowsingDataKinds.DiskCache | CoreWebView2BrowsingDataKinds.CacheStorage
+                | CoreWebView2BrowsingDataKinds.Settings | CoreWebView2BrowsingDataKinds.PasswordAutosave);
+        // The open list and the home shortcuts showed the cleared history.
+        FillCurrentList();
         UpdateChrome();
     }
 
@@ -394,11 +384,6 @@ public sealed partial class MainWindow
         var tab = await CreateTabAsync(true);
         if (tab?.WebView.CoreWebView2 != null) tab.WebView.CoreWebView2.Navigate(url);
         else if (_active?.WebView.CoreWebView2 != null) _active.WebView.CoreWebView2.Navigate(url);
-    }
-
-    private async Task SendFeedbackAsync()
-    {
-        await Launcher.LaunchUriAsync(new Uri("mailto:ixbetor@gmail.com?subject=Hop%20Feedback"));
     }
 
     private void OpenDownload(string? id)

@@ -34,7 +34,7 @@ public sealed partial class MainWindow
         {
             Header = L10n.Get("JobWindows"), PlaceholderText = "09:00–21:00",
             Text = string.Join(", ", schedule.ApplicationWindows
-                .Select(window => $"{clock(window.Start)}–{clock(window.End)}"))
+                .Select(window => $"{FormatMinutes(window.Start)}–{FormatMinutes(window.End)}"))
         };
         editor.Children.Add(windows);
         // Checkbox n maps to DayOfWeek n-1, so 1 is Sunday. Saving uses the same i+1 numbering.
@@ -228,9 +228,9 @@ public sealed partial class MainWindow
         {
             if (app.CurrentClient is { } handler) JobStatus("JobChatHandoff", handler.Name);
             RecordActivity("Hop Job Studio · job_pending_replies");
-            string reply = await app.RequestJobReply(record, incoming.Message, token);
+            string? reply = await app.RequestJobReply(record, incoming.Message, token);
             if (JobConversation.IsReply(reply) && await SendJobText(
-                tab, conversation, incoming, reply, key, token)) return;
+                tab, conversation, incoming, reply!, key, token)) return;
         }
         JobStatus("JobChatReview");
     }
@@ -395,7 +395,7 @@ public sealed partial class MainWindow
         JsonNode? response = await DevTools(core, "Runtime.callFunctionOn", new
         {
             executionContextId = context, functionDeclaration = JobScript.Value, awaitPromise = true,
-            userGesture = operation != "read",
+            returnByValue = true, userGesture = operation != "read",
             arguments = new[] { conversation.Platform, address, operation, target, messageId, message, file }
                 .Select(value => new { value })
         });
@@ -517,6 +517,6 @@ public sealed partial class MainWindow
     private async void OnOverlayExtra(object sender, RoutedEventArgs e)
     {
         if (_panel != PanelKind.History) return;
-        await ConfirmClearHistoryAsync();
+        await ClearHistoryAsync();
     }
 }
