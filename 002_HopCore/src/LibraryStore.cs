@@ -118,16 +118,6 @@ public sealed class LibraryStore
     }
 
     /// <summary>
-    /// History, site settings and the download list; bookmarks and downloaded files stay.
-    /// </summary>
-    public void ClearAllData()
-    {
-        _library.History.Clear();
-        _library.Downloads.Clear();
-        ClearSitePreferences();
-    }
-
-    /// <summary>
     /// The saved model and endpoint of a provider, added empty on first use.
     /// </summary>
     public ProviderSettings Provider(string id)
