@@ -63,8 +63,7 @@ public sealed class StudioStore
             var applied = studio == "job" && state == "applied" && old?.State != "applied" ? now : old?.AppliedAt;
             var saved = new StudioRecord(old?.Id ?? Guid.NewGuid().ToString("N"), studio, title.Trim(), state, url.Trim(), notes,
                 when, now, old?.Notified, listing ?? (keepListing ? old?.Listing : null), old?.Metrics, old?.SiteCheck, applied);
-            // An edit keeps the record's place, so the editor can reselect it by position; new
-            // records come first.
+            // An edit keeps the record's place in the picker; new records come first.
             if (index < 0) _records.Insert(0, saved); else _records[index] = saved;
             Write();
             return saved;
