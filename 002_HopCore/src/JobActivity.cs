@@ -27,10 +27,7 @@ public sealed class JobActivity
         {
             if (_entries.Any(entry => entry.Key == key)) return false;
             _entries.Add(new(key, position, now));
-            // Staging in a side file keeps the old file whole if writing fails halfway.
-            var temporary = _path + "." + Guid.NewGuid().ToString("N");
-            File.WriteAllText(temporary, JsonSerializer.Serialize(_entries));
-            File.Move(temporary, _path, overwrite: true);
+            JsonFile.Write(_path, _entries);
             return true;
         }
     }

@@ -44,10 +44,7 @@ public sealed class JobSendLedger
         {
             if (_sends.Any(send => send.Key == key) || SameDay(bossAt != null, at) >= limit) return false;
             _sends.Add(new(key, at, bossAt != null));
-            // Staging in a side file keeps the old file whole if writing fails halfway.
-            var temporary = _path + "." + Guid.NewGuid().ToString("N");
-            File.WriteAllText(temporary, JsonSerializer.Serialize(_sends));
-            File.Move(temporary, _path, overwrite: true);
+            JsonFile.Write(_path, _sends);
             return true;
         }
     }

@@ -38,10 +38,7 @@ public sealed class LibraryStore
 
     public void Save()
     {
-        // Staging in a side file keeps the old file whole if writing fails halfway.
-        var temporary = _path + "." + Guid.NewGuid().ToString("N");
-        File.WriteAllText(temporary, JsonSerializer.Serialize(_library));
-        File.Move(temporary, _path, overwrite: true);
+        JsonFile.Write(_path, _library);
     }
 
     public bool IsBookmarked(string url) => _library.Bookmarks.Any(bookmark => bookmark.Url == url);

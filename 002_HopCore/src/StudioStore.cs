@@ -138,9 +138,6 @@ public sealed class StudioStore
 
     void Write()
     {
-        // Staging in a side file keeps the old file whole if writing fails halfway.
-        var temporary = _path + "." + Guid.NewGuid().ToString("N");
-        File.WriteAllText(temporary, JsonSerializer.Serialize(_records));
-        File.Move(temporary, _path, overwrite: true);
+        JsonFile.Write(_path, _records);
     }
 }
