@@ -10,8 +10,9 @@ if (op === 'windows_audit_viewport') return {
   masks: [...document.querySelectorAll(fieldSelector)].filter(isProtectedField).map(maskOf).filter(Boolean),
 };
 // The nodes DevTools found, closed shadow roots included, follow the four arguments. A frame
-// whose document this world cannot read is masked whole.
-if (op === 'windows_audit_closed') return [...arguments].slice(4).filter(element => element && (isProtectedField(element) ||
+// whose document this world cannot read is masked whole. A node of another document, such as a
+// same-origin frame's, has no place in this viewport: its frame's mask covers it.
+if (op === 'windows_audit_closed') return [...arguments].slice(4).filter(element => element && element.ownerDocument === document && (isProtectedField(element) ||
   element.matches('iframe, frame, object, embed') && (!element.contentDocument || [...element.contentDocument.querySelectorAll(fieldSelector)].some(isProtectedField))))
   .map(maskOf).filter(Boolean);
 if (op === 'screenshot') {

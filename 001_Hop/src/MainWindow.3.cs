@@ -274,8 +274,9 @@ public sealed partial class MainWindow
             throw new InvalidDataException("Unexpected example.com document");
         await Capture("example");
         SelectTab(second);
-        // HomeSearch.Text still holds the example.com address from the first tab.
-        await NavigateAndWait(second.WebView.CoreWebView2, () => NavigateActive(HomeSearch.Text), deadline.Token);
+        // Switching tabs empties HomeSearch, so the second tab opens a second site: the star below
+        // pins it and leaves example.com a frequent site.
+        await NavigateAndWait(second.WebView.CoreWebView2, () => NavigateActive("https://example.org/"), deadline.Token);
         OnToggleBookmark(this, new());
         // The message bar is closed so it does not cover the bookmark bar in the capture.
         MessageBar.IsOpen = false;
@@ -290,7 +291,8 @@ public sealed partial class MainWindow
         }
         await Capture("bookmark-bar");
         SelectTab(home);
-        // The home tab must now show two shortcuts instead of the four seen at start.
+        // The home tab must now show two shortcuts, the bookmark and example.com, instead of the four
+        // defaults seen at start.
         if (HomeBookmarks.Items.Count != 2) throw new InvalidDataException("Local shortcuts missing");
         await Capture("main");
         ShowSettings();

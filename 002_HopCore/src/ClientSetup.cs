@@ -55,17 +55,19 @@ public static class ClientSetup
 			string managed = $@"(?m)\A\s*\[\s*mcp_servers\s*\.\s*(?:hop|""hop""|'hop')\s*\](?:(?!^\s*\[)[\s\S])*?^\s*url\s*=\s*[""']{Regex.Escape(AiWorkspace.Endpoint)}[""']\s*(?:#.*)?$";
 			// Also matches hop subtables such as [mcp_servers.hop.http_headers].
 			var existing = Regex.Matches(original, @"(?im)^\s*\[\s*mcp_servers\s*\.\s*(?:hop|""hop""|'hop')(?:\s*\.[^\]]+)?\s*\]");
+			// A headers subtable holds the hop table's key, so it is not another hop table.
+			Match[] tables = existing.Where(table => !Regex.IsMatch(table.Value, @"^\s*\[mcp_servers\.hop\.(?:http_headers|env_http_headers)\]$")).ToArray();
 			if (existing.Count > 0)
 			{
 				// Only a single hop table that already points at the endpoint is amended. Any
 				// other hop table throws.
-				if (existing.Count == 1 && Regex.IsMatch(original[existing[0].Index..], managed))
+				if (tables.Length == 1 && Regex.IsMatch(original[tables[0].Index..], managed))
 				{
-					Match header = existing[0];
+					Match header = tables[0];
 					string suffix = original[(header.Index + header.Length)..];
 					// The key may already sit inline in the table body (the text before the next
-					// header) or in a headers subtable.
-					if (Regex.IsMatch(Regex.Split(suffix, @"(?m)^\s*\[", RegexOptions.None)[0], @"(?m)^\s*(?:http_headers|env_http_headers)\s*=") || Regex.IsMatch(suffix, @"(?m)^\s*\[mcp_servers\.hop\.(?:http_headers|env_http_headers)\]"))
+					// header) or in a headers subtable, before or after it.
+					if (Regex.IsMatch(Regex.Split(suffix, @"(?m)^\s*\[", RegexOptions.None)[0], @"(?m)^\s*(?:http_headers|env_http_headers)\s*=") || Regex.IsMatch(original, @"(?m)^\s*\[mcp_servers\.hop\.(?:http_headers|env_http_headers)\]"))
 						return original;
 					int insert = original.IndexOf('\n', header.Index + header.Length);
 					if (insert < 0) throw new InvalidDataException("Invalid Hop MCP table.");

@@ -57,8 +57,10 @@ public sealed partial class JobConversation
 
     [GeneratedRegex(@"^/messaging/thread/([^/]+)$", RegexOptions.IgnoreCase)]
     private static partial Regex ThreadPath();
-    // Latin words are bounded by lookarounds, since \b finds no edge next to Chinese text.
-    [GeneratedRegex(@"简历|履历|(?<![a-z])(?:r[eé]sum[eé]s?|cv)(?![a-z])", RegexOptions.IgnoreCase)]
+    // Latin words are bounded by lookarounds, since \b finds no edge next to Chinese text. The
+    // unaccented "resume" is also the verb ("we will resume interviews"), so it counts only after a
+    // determiner or a request verb.
+    [GeneratedRegex(@"简历|履历|(?<![a-z])(?:cv|résum[eé]s?|resumés?|(?:your|my|the|a|an|updated|latest|send|share)\s+resumes?)(?![a-z])", RegexOptions.IgnoreCase)]
     private static partial Regex Resume();
     [GeneratedRegex(@"https?://|www\.|[a-z0-9-]+\.(?:com|cn|net|org|io|me)(?![a-z])", RegexOptions.IgnoreCase)]
     private static partial Regex Link();

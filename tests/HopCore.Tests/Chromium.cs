@@ -138,12 +138,14 @@ internal sealed class ChromiumPage : IAsyncDisposable
         return reply["result"]!;
     }
 
+    public async Task<int> WorldAsync() =>
+        _context ??= (int)(await SendAsync("Page.createIsolatedWorld", new { frameId = _frame, worldName = "Hop.Agent" }))["executionContextId"]!;
+
     public async Task<JsonNode?> CallAsync(string functionDeclaration, params object?[] args)
     {
-        _context ??= (int)(await SendAsync("Page.createIsolatedWorld", new { frameId = _frame, worldName = "Hop.Agent" }))["executionContextId"]!;
         var result = await SendAsync("Runtime.callFunctionOn", new
         {
-            executionContextId = _context, functionDeclaration, returnByValue = true, awaitPromise = true,
+            executionContextId = await WorldAsync(), functionDeclaration, returnByValue = true, awaitPromise = true,
             arguments = args.Select(value => new { value }).ToArray(),
         });
         return Checked(result);

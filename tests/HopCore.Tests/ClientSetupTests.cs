@@ -45,6 +45,14 @@ public sealed class ClientSetupTests : IDisposable
         Assert.Equal((toml, json), (File.ReadAllText(codex), File.ReadAllText(cursor)));
         Assert.Throws<InvalidDataException>(() => ClientSetup.Connect(clients.Single(c => c.Name == "Gemini CLI")));
         Assert.Equal(foreign, File.ReadAllText(gemini));
+
+        // A hop entry keyed in a headers subtable is left as it is; any other hop subtable is refused.
+        var keyed = $"[mcp_servers.hop]\nurl = \"{AiWorkspace.Endpoint}\"\n\n[mcp_servers.hop.http_headers]\n\"Hop-Client-Key\" = \"mine\"\n";
+        File.WriteAllText(codex, keyed);
+        ClientSetup.Connect(clients[0]);
+        Assert.Equal(keyed, File.ReadAllText(codex));
+        File.WriteAllText(codex, keyed + "\n[mcp_servers.hop.env]\nA = \"1\"\n");
+        Assert.Throws<InvalidDataException>(() => ClientSetup.Connect(clients[0]));
     }
 
     [Fact]

@@ -23,6 +23,10 @@ public sealed class JobChatRulesTests : IDisposable
         Assert.False(JobConversation.NeedsReview("您好，方便发一份简历吗？"));
         Assert.False(JobConversation.RequestsResume("我的电话是 138 0013 8000"));
         Assert.True(JobConversation.NeedsReview("我的电话是 138 0013 8000"));
+        // The verb "resume" asks for nothing; the noun does, accented or not.
+        Assert.False(JobConversation.RequestsResume("Thanks! We will resume interviews after the holiday."));
+        Assert.True(JobConversation.RequestsResume("Could you send your resume?"));
+        Assert.True(JobConversation.RequestsResume("Résumé, please."));
     }
 
     [Fact]

@@ -125,6 +125,22 @@ public sealed class PageFunctionTests(ChromiumFixture fixture) : IClassFixture<C
         Assert.Equal([10.0, 20.0, 110.0, 50.0], new[] { "left", "top", "right", "bottom" }.Select(edge => (double)mask[edge]!));
         Assert.Equal((int)(await _page.EvaluateAsync("innerWidth"))!, (int)audit["viewport"]!["width"]!);
         Assert.True(JsonNode.DeepEquals(audit, await Run("windows_audit_viewport")));
+
+        // The closed-control audit, called as AuditClosedControls calls it: DevTools also finds the
+        // password field inside a same-origin frame, which only its frame's mask covers.
+        await Load("<iframe style='position:absolute;left:200px;top:100px;width:300px;height:150px;border:0' srcdoc='<input type=password>'></iframe>");
+        await _page.EvaluateAsync("new Promise(done => { const frame = document.querySelector('iframe'); if (frame.contentDocument.querySelector('input')) done(); else frame.onload = done; })");
+        var world = await _page.WorldAsync();
+        await _page.SendAsync("DOM.getDocument", new { depth = 0 });
+        var search = await _page.SendAsync("DOM.performSearch", new { query = "input,iframe", includeUserAgentShadowDOM = false });
+        var found = await _page.SendAsync("DOM.getSearchResults", new { searchId = (string)search["searchId"]!, fromIndex = 0, toIndex = (int)search["resultCount"]! });
+        List<object> arguments = [new { value = "windows_audit_closed" }, new { value = new { protocol = _refBase, capture = "client" } }, new { value = (object?)null }, new { value = _page.Url }];
+        foreach (var id in found["nodeIds"]!.AsArray())
+            arguments.Add(new { objectId = (string)(await _page.SendAsync("DOM.resolveNode", new { nodeId = (int)id!, executionContextId = world }))["object"]!["objectId"]! });
+        Assert.Equal(2, arguments.Count - 4);
+        var closed = await _page.SendAsync("Runtime.callFunctionOn", new { executionContextId = world, functionDeclaration = PageFunction, returnByValue = true, awaitPromise = true, arguments });
+        var frameMask = Assert.Single(closed["result"]!["value"]!.AsArray())!;
+        Assert.Equal([200.0, 100.0, 500.0, 250.0], new[] { "left", "top", "right", "bottom" }.Select(edge => (double)frameMask[edge]!));
     }
 
     [Fact]

@@ -1,3 +1,6 @@
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+
 namespace Hop.Core.Tests;
 
 public class ShippedDataTests
@@ -37,5 +40,21 @@ public class ShippedDataTests
             Assert.Contains("需要浏览器时默认用 Hop。", File.ReadAllText(Path.Combine(installed, "SKILL.zh.md")));
         }
         finally { Directory.Delete(home, true); }
+    }
+
+    [Fact]
+    public void StringResourcesHoldTheEnglishTableInEachLanguage()
+    {
+        static Dictionary<string, string> Strings(string language) =>
+            XDocument.Load(Shipped("Strings", language, "Resources.resw")).Root!.Elements("data")
+                .ToDictionary(data => (string)data.Attribute("name")!, data => (string)data.Element("value")!);
+        static string Placeholders(string text) => string.Join(",", Regex.Matches(text, @"\{\d+\}").Select(m => m.Value).Order());
+        // L10n.cs needs Windows, so its English table is read as text.
+        var english = Regex.Matches(File.ReadAllText(Shipped("Strings", "L10n.cs")), @"\[""(\w+)""\]=""([^""]*)""")
+            .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
+        Assert.Equal(english.OrderBy(entry => entry.Key), Strings("en-US").OrderBy(entry => entry.Key));
+        var chinese = Strings("zh-Hans");
+        Assert.Equal(english.Keys.Order(), chinese.Keys.Order());
+        Assert.All(english, entry => Assert.Equal(Placeholders(entry.Value), Placeholders(chinese[entry.Key])));
     }
 }
