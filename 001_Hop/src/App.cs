@@ -397,9 +397,10 @@ public partial class App
         var token = monitor.Token;
         try
         {
-            // A failed start is ignored, and polling still begins.
+            // A failed start, a timeout among them, is ignored, and polling still begins; a refused
+            // binding ends the monitor below.
             try { await _weChat.Start(_weChatBinding!, token); }
-            catch (Exception ex) when (ex is HttpRequestException or InvalidDataException) { }
+            catch (Exception ex) when (!token.IsCancellationRequested && ex is not UnauthorizedAccessException) { }
             // The loop ends once DisconnectWeChat clears the binding.
             while (_weChatBinding is { } binding)
             {

@@ -107,7 +107,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
     {
         try
         {
-            var url = FeedbackMail.Mailto("1.0.0", WindowsVersionLabel());
+            var url = FeedbackMail.Mailto(HopVersion.Current, WindowsVersionLabel());
             // LaunchUriAsync returns false when nothing handles the mailto link.
             if (!await Windows.System.Launcher.LaunchUriAsync(new Uri(url)))
             {

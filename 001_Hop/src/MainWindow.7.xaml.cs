@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
                 {
                     // Every architecture other than Arm64 gets the x64 build.
                     var architecture = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "arm64" : "x64";
-                    var current = Version.Parse("1.0.0");
+                    var current = Version.Parse(HopVersion.Current);
                     WindowsRelease? latest = null;
                     for (var page = 1; ; page++)
                     {

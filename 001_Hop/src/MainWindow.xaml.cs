@@ -295,7 +295,7 @@ public sealed partial class MainWindow
         dataCard.Children.Add(ActionButton("ClearData", ConfirmClearDataAsync));
         dataCard.Children.Add(ActionButton("Licenses", () => ShowLicenses()));
         var aboutCard = SettingsCard("About");
-        aboutCard.Children.Add(Body(L10n.Format("AboutVersion", "1.0.0")));
+        aboutCard.Children.Add(Body(L10n.Format("AboutVersion", HopVersion.Current)));
         aboutCard.Children.Add(Body(L10n.Get("AboutPublisher")));
         aboutCard.Children.Add(Body(L10n.Get("AboutBody")));
         aboutCard.Children.Add(ActionButton("PrivacyPolicy", OpenPrivacyAsync));

@@ -70,7 +70,9 @@ public static class SkillInstaller
             var path = Path.Combine(folder, name);
             var planned = Hash(bytes);
             var current = File.Exists(path) ? Hash(File.ReadAllBytes(path)) : null;
-            if (current == planned) continue;
+            // A file that already matches is recorded, so a copy left without a receipt by an
+            // earlier failed install still counts as Hop's.
+            if (current == planned) { updated[name] = planned; continue; }
             // A file whose hash differs from the receipt counts as edited by the user and is left
             // alone; a recorded file now missing is not recreated.
             if (current != null && (!receipt.TryGetValue(name, out var owned) || owned != current))

@@ -100,6 +100,13 @@ public sealed record WebAddress(string Scheme, string Host, int? Port, string Su
                 port = value;
             }
 
+            // Only a path, query or fragment may follow the brackets and port: "[::1]abc" is
+            // refused.
+            if (suffix.Length > 0 && IndexOfSuffix(suffix) != 0)
+            {
+                return null;
+            }
+
             var literal = hostText[1..^1];
             if (!IPAddress.TryParse(literal, out var address) ||
                 address.AddressFamily != AddressFamily.InterNetworkV6)

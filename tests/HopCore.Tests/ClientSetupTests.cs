@@ -74,5 +74,15 @@ public sealed class ClientSetupTests : IDisposable
         SkillInstaller.Install(_home, resources);
         Assert.EndsWith("Body v2\n", File.ReadAllText(codex));
         Assert.Equal("mine", File.ReadAllText(edited));
+
+        // A copy that already matches but has no receipt, as a failed install leaves it, is
+        // still updated by the next version.
+        Directory.CreateDirectory(Path.Combine(_home, ".claude/skills/hop-browser"));
+        var unrecorded = Path.Combine(_home, ".claude/skills/hop-browser/SKILL.md");
+        File.Copy(codex, unrecorded);
+        SkillInstaller.Install(_home, resources);
+        Write("resources/SKILL.md", "---\nname: hop-browser\n---\nBody v3\n");
+        SkillInstaller.Install(_home, resources);
+        Assert.EndsWith("Body v3\n", File.ReadAllText(unrecorded));
     }
 }
