@@ -13,6 +13,6 @@ public static class ActionPolicy
     /// Never with the setting off. With it on: a file upload, a submit with no name to judge it by,
     /// or an action whose name speaks of uploading, publishing or deleting.
     /// </summary>
-    public static bool RequiresConfirmation(bool askBeforeSensitiveActions, string actionName, bool file, bool unnamedSubmit) =>
-        askBeforeSensitiveActions && (file || unnamedSubmit || Sensitive.Any(word => actionName.Contains(word, StringComparison.OrdinalIgnoreCase)));
+    public static bool RequiresConfirmation(bool askBeforeSensitiveActions, string actionName, bool fileUpload, bool unnamedSubmit) =>
+        askBeforeSensitiveActions && (fileUpload || unnamedSubmit || Sensitive.Any(word => actionName.Contains(word, StringComparison.OrdinalIgnoreCase)));
 }

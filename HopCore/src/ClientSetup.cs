@@ -23,7 +23,7 @@ public static class ClientSetup
 		string claude = Setting("CLAUDE_CONFIG_DIR", home);
 		// A client counts as installed when its directory exists, its config file exists, or its
 		// executable is on PATH. A null Collection marks the TOML format.
-		var detected = new (string Directory, string Executable, ClientProfile Profile)[]
+		var candidates = new (string Directory, string Executable, ClientProfile Profile)[]
 		{
 			(Setting("CODEX_HOME", Path.Combine(home, ".codex")), "codex", new("Codex", Path.Combine(Setting("CODEX_HOME", Path.Combine(home, ".codex")), "config.toml"), null, null, false)),
 			(environment("CLAUDE_CONFIG_DIR") is { Length: > 0 } ? claude : Path.Combine(home, ".claude"), "claude", new("Claude Code", Path.Combine(claude, ".claude.json"), "mcpServers", "url", true)),
@@ -39,7 +39,7 @@ public static class ClientSetup
 		string[] directories = (environment("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries);
 		// PATH entries may be quoted, so the quotes are trimmed before probing for .exe and .cmd
 		// files.
-		return detected.Where(p => Directory.Exists(p.Directory) || File.Exists(p.Profile.Path) || directories.Any(dir => new[] { ".exe", ".cmd" }.Any(ext => File.Exists(Path.Combine(dir.Trim('"'), p.Executable + ext))))).Select(p => p.Profile).ToArray();
+		return candidates.Where(p => Directory.Exists(p.Directory) || File.Exists(p.Profile.Path) || directories.Any(dir => new[] { ".exe", ".cmd" }.Any(ext => File.Exists(Path.Combine(dir.Trim('"'), p.Executable + ext))))).Select(p => p.Profile).ToArray();
 	}
 	/// <summary>
 	/// Returns the input unchanged when a client key header is already present. The default key is

@@ -3,7 +3,7 @@ using System.Net.Http.Json; using System.Text.Json; using System.Text.Json.Nodes
 namespace Hop.Core;
 /// <summary>A cloud LLM endpoint preset.</summary>
 public sealed record CloudProvider(string Id, string Label, string Endpoint, string ModelExample = "");
-/// <summary>OpenAI-compatible chat/completions client for the cloud Narrator. Accepts only HTTPS endpoints with no
+/// <summary>OpenAI-compatible chat/completions client for the background model. Accepts only HTTPS endpoints with no
 /// credentials, query or fragment, and appends /chat/completions when it is missing. Callers should share one client per
 /// endpoint (HttpClient/CA5399).</summary>
 public sealed class BackgroundModel(HttpClient http) {
@@ -56,7 +56,7 @@ public sealed class BackgroundModel(HttpClient http) {
     }
     /// Provider presets.
     public static IReadOnlyList<CloudProvider> Providers { get; } = [
-        new CloudProvider("deepseek", "DeepSeek", "https://api.deepseek.com/v1", "deepseek-flash"),
+        new CloudProvider("deepseek", "DeepSeek", "https://api.deepseek.com/v1", DeepSeekDefault),
         new CloudProvider("kimi", "Kimi", "https://api.moonshot.cn/v1", ""),
         new CloudProvider("qwen", "Qwen", "https://dashscope.aliyuncs.com/compatible-mode/v1", ""),
         new CloudProvider("ark", "豆包 · Ark", "https://ark.cn-beijing.volces.com/api/v3", ""),

@@ -116,7 +116,7 @@ public static class ExternalAi
 			// enabled_tools=["a","b"].
 			string allowed = string.Join(",", tools.Select(tool => JsonSerializer.Serialize(tool)));
 			string server = $"mcp_servers={{hop={{url=\"{AiWorkspace.Endpoint}\",env_http_headers={{\"{WorkerHeader}\"=\"{KeyVariable}\"}},enabled_tools=[{allowed}]}}}}";
-			return ["exec", "--sandbox", "read-only", "--ephemeral", "--ignore-user-config", "--skip-git-repo-check", "--cd", directory, "--disable", "shell_tool", "--disable", "shell_snapshot", "--disable", "unified_exec", "--disable", "view_image", "--disable", "apps", "--disable", "plugins", "--disable", "multi_agent", "--disable", "multi_agent_v2", "-c", "web_search=\"disabled\" ".Trim(), "-c", "approval_policy=\"never\" ".Trim(), "-c", "shell_environment_policy.inherit=\"none\" ".Trim(), "-c", server, "--", "-"];
+			return ["exec", "--sandbox", "read-only", "--ephemeral", "--ignore-user-config", "--skip-git-repo-check", "--cd", directory, "--disable", "shell_tool", "--disable", "shell_snapshot", "--disable", "unified_exec", "--disable", "view_image", "--disable", "apps", "--disable", "plugins", "--disable", "multi_agent", "--disable", "multi_agent_v2", "-c", "web_search=\"disabled\"", "-c", "approval_policy=\"never\"", "-c", "shell_environment_policy.inherit=\"none\"", "-c", server, "--", "-"];
 		}
 		// Tool names gain the server prefix, so "read" becomes "mcp__hop__read". The empty --tools
 		// and --setting-sources values are deliberate.

@@ -17,10 +17,8 @@ public sealed record HomeShortcut(string Title, string Url, string Host)
         var pinnedBookmarks = bookmarks.ToArray();
         var frequent = FrequentSites.FromHistory(history, pinnedBookmarks);
         // Bookmarks come before frequent sites, so a bookmark wins when both share a host.
-        foreach (var (bookmarkTitle, bookmarkUrl) in pinnedBookmarks.Concat(frequent).Select(item => (item.Title, item.Url)))
+        foreach (var (title, url) in pinnedBookmarks.Concat(frequent).Select(item => (item.Title, item.Url)))
         {
-            var title = bookmarkTitle;
-            var url = bookmarkUrl;
             if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https") || uri.UserInfo.Length > 0) continue;
             if (!seen.Add(uri.IdnHost)) continue;
             var host = uri.IdnHost.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? uri.IdnHost[4..] : uri.IdnHost;

@@ -29,7 +29,7 @@ public sealed class JobSendLedger
 
     public bool HasBossSlot(DateTimeOffset now, int dailyLimit)
     {
-        lock (_sends) return SameDay(true, now) < dailyLimit;
+        lock (_sends) return SendsOnDay(true, now) < dailyLimit;
     }
 
     /// <summary>
@@ -42,7 +42,7 @@ public sealed class JobSendLedger
         var at = bossAt ?? DateTimeOffset.UtcNow;
         lock (_sends)
         {
-            if (_sends.Any(send => send.Key == key) || SameDay(bossAt != null, at) >= limit) return false;
+            if (_sends.Any(send => send.Key == key) || SendsOnDay(bossAt != null, at) >= limit) return false;
             _sends.Add(new(key, at, bossAt != null));
             JsonFile.Write(_path, _sends);
             return true;
@@ -50,6 +50,6 @@ public sealed class JobSendLedger
     }
 
     // BOSS counts its daily limit on the Beijing day.
-    int SameDay(bool boss, DateTimeOffset at) => _sends.Count(send => send.Boss == boss
+    int SendsOnDay(bool boss, DateTimeOffset at) => _sends.Count(send => send.Boss == boss
         && send.At.ToOffset(JobPacing.Beijing).Date == at.ToOffset(JobPacing.Beijing).Date);
 }

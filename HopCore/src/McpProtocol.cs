@@ -112,15 +112,15 @@ public sealed class McpProtocol
     {
         JsonNode? request;
         try { request = JsonNode.Parse(body); } catch (JsonException) { return Error(null, -32700, "Parse error"); }
-        if (request is not JsonObject obj || obj["jsonrpc"]?.ToString() != "2.0") return Error(null, -32600, "Invalid request");
-        var id = obj["id"];
+        if (request is not JsonObject message || message["jsonrpc"]?.ToString() != "2.0") return Error(null, -32600, "Invalid request");
+        var id = message["id"];
         // A missing or JSON null id marks a notification. Any other id must be a string or a
         // number.
         if (id != null && (id is not JsonValue || id.GetValueKind() is not (JsonValueKind.String or JsonValueKind.Number))) return Error(null, -32600, "Invalid request id");
 
         // A non-string method becomes null and is rejected only after the session check.
-        string? method = obj["method"]?.GetValueKind() == JsonValueKind.String ? (string?)obj["method"] : null;
-        var parameters = obj["params"] as JsonObject;
+        string? method = message["method"]?.GetValueKind() == JsonValueKind.String ? (string?)message["method"] : null;
+        var parameters = message["params"] as JsonObject;
         // An initialize without an id is not handled here; it falls through to the session check
         // like any other call.
         if (method == "initialize" && id != null)
@@ -130,23 +130,21 @@ public sealed class McpProtocol
             // The trimmed name must be 1 to 100 characters with no control characters.
             if (string.IsNullOrEmpty(name) || name.Length > 100 || name.Any(char.IsControl))
                 return Error(id, -32602, "Client name required");
-            string installation;
             if (clientKey != null && !Guid.TryParseExact(clientKey, "D", out _))
                 return Error(id, -32602, "Invalid installation key");
             // Keys are accepted only in the hyphenated "D" form and then re-formatted. Hex digits
             // of either case map to the same lowercase string, so the hash below is the same for
             // both.
-            var installationId = clientKey == null ? Guid.NewGuid() : Guid.Parse(clientKey);
-            installation = installationId.ToString("D");
+            var installation = (clientKey == null ? Guid.NewGuid() : Guid.Parse(clientKey)).ToString("D");
             // The client identity is derived from the installation id rather than stored raw. The
             // same key hashes to the same 64-hex-character value on every initialize.
-            var client = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"installation/{installation}")));
+            var digest = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"installation/{installation}")));
             // Read before approval so that a ResetSessions during the await bumps the counter and
             // the lock below refuses to issue a session.
             var version = Volatile.Read(ref _sessionVersion);
             // A worker session is identified by its worker key; any other session is identified by
             // the installation hash.
-            var identity = new McpInstallation(name, workerKey ?? client, workerKey);
+            var identity = new McpInstallation(name, workerKey ?? digest, workerKey);
             // Checked before approval so an expired worker fails fast. The check repeats under the
             // gate.
             if (workerKey != null && !_workers.ContainsKey(workerKey)) return Error(id, -32001, "Worker expired");
@@ -178,7 +176,7 @@ public sealed class McpProtocol
             SessionsChanged?.Invoke();
             // The installation key is returned so the client can send it on its next initialize
             // and keep the same identity.
-            return Result(id, new { protocolVersion = negotiated, capabilities = new { tools = new { listChanged = false } }, serverInfo = new { name = "Hop", version = "1.0.0" }, instructions = Guide }, issued) with { ClientKey = installation };
+            return Result(id, new { protocolVersion = negotiated, capabilities = new { tools = new { listChanged = false } }, serverInfo = new { name = "Hop", version = HopVersion.Current }, instructions = Guide }, issued) with { ClientKey = installation };
         }
 
         HashSet<string>? workerTools = null;
@@ -221,7 +219,7 @@ public sealed class McpProtocol
         new(200, JsonSerializer.Serialize(new { jsonrpc = "2.0", id, error = new { code, message } }));
 
     public static string StatusDocument(bool listening, int port) =>
-        JsonSerializer.Serialize(new { name = "Hop", version = "1.0.0", host = "127.0.0.1", listening, port });
+        JsonSerializer.Serialize(new { name = "Hop", version = HopVersion.Current, host = AiWorkspace.BindAddress, listening, port });
 
     public static readonly PageTool[] Tools =
     {

@@ -60,15 +60,15 @@ public sealed class WeChatConnection(HttpClient http)
                 case "scaned_but_redirect": if (Read(result, "redirect_host", 255) is { } host) endpoint = ValidateOrigin("https://" + host); status("WeChatConfirm"); break;
                 case "scaned": status("WeChatConfirm"); break;
                 case "confirmed":
-                    var token0 = Read(result, "bot_token", 4096); var owner = Read(result, "ilink_user_id", 512); var bot = Read(result, "ilink_bot_id", 512);
+                    var botToken = Read(result, "bot_token", 4096); var owner = Read(result, "ilink_user_id", 512); var bot = Read(result, "ilink_bot_id", 512);
                     // The token goes into a Bearer header, so spaces, control and non-ASCII
                     // characters are rejected. An owner equal to the bot id is refused.
-                    if (token0 == null || token0.Any(c => c <= ' ' || c >= 127) || owner == null || bot == null || owner == bot)
+                    if (botToken == null || botToken.Any(c => c <= ' ' || c >= 127) || owner == null || bot == null || owner == bot)
                         throw new InvalidDataException();
                     // PairedAt is set here so that Receive ignores messages created before
                     // pairing.
                     return new(Read(result, "baseurl", 2048) is { } baseUrl ? ValidateOrigin(baseUrl) : endpoint,
-                        token0, owner, bot, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), "");
+                        botToken, owner, bot, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), "");
                 case "verify_code_blocked" or "expired" or "binded_redirect" or "need_verifycode":
                     throw new InvalidOperationException("WeChat pairing ended.");
             }
@@ -96,10 +96,10 @@ public sealed class WeChatConnection(HttpClient http)
             if (Read(item, "from_user_id", 512) != binding.Owner || Read(item, "group_id", 512) != null) continue;
             // This binding is direct only; keep it on the proven ordinary incoming-user path.
             if (Read(item, "to_user_id", 512) is { } to && to != binding.Bot) continue;
-            // Number treats a missing field as 0, so an absent message_state or delete_time_ms
+            // NumberIs treats a missing field as 0, so an absent message_state or delete_time_ms
             // passes.
-            if (!Number(item, "message_type", 1) || !(Number(item, "message_state", 0) || Number(item, "message_state", 2))
-                || !Number(item, "delete_time_ms", 0) || item["create_time_ms"] is not JsonValue timeJson
+            if (!NumberIs(item, "message_type", 1) || !(NumberIs(item, "message_state", 0) || NumberIs(item, "message_state", 2))
+                || !NumberIs(item, "delete_time_ms", 0) || item["create_time_ms"] is not JsonValue timeJson
                 || !timeJson.TryGetValue<long>(out var created) || created < binding.PairedAt) continue;
             if (Read(item, "context_token", 16_384) is not { } context) continue;
             var messageId = Read(item, "message_id", 1_000);
@@ -121,7 +121,7 @@ public sealed class WeChatConnection(HttpClient http)
             if (item["item_list"] is not JsonArray parts) continue;
             // Only type-1 parts count; a type-1 part without text adds an empty line.
             // Whitespace-only results stay recorded in RecentIds.
-            var text = string.Join("\n", parts.OfType<JsonObject>().Where(part => Number(part, "type", 1))
+            var text = string.Join("\n", parts.OfType<JsonObject>().Where(part => NumberIs(part, "type", 1))
                 .Select(part => part["text_item"] is JsonObject t && t["text"] is JsonValue v && v.TryGetValue<string>(out var s) ? s : ""));
             if (!string.IsNullOrWhiteSpace(text)) messages.Add(new(id, context, text));
         }
@@ -155,7 +155,7 @@ public sealed class WeChatConnection(HttpClient http)
     /// <summary>
     /// A missing key matches only when expected is 0; a present non-integer never matches.
     /// </summary>
-    private static bool Number(JsonObject value, string key, int expected)
+    private static bool NumberIs(JsonObject value, string key, int expected)
         => value[key] is JsonValue v && v.TryGetValue<long>(out var n) && n == expected
             || value[key] == null && expected == 0;
     /// <summary>
@@ -183,8 +183,8 @@ public sealed class WeChatConnection(HttpClient http)
         var json = await response.Content.ReadFromJsonAsync<JsonObject>(token) ?? throw new InvalidDataException();
         // A -14 is checked first; the next line would otherwise report it as InvalidDataException.
         // A missing ret or errcode counts as 0.
-        if (Number(json, "ret", -14) || Number(json, "errcode", -14)) throw new UnauthorizedAccessException();
-        if (!Number(json, "ret", 0) || !Number(json, "errcode", 0)) throw new InvalidDataException();
+        if (NumberIs(json, "ret", -14) || NumberIs(json, "errcode", -14)) throw new UnauthorizedAccessException();
+        if (!NumberIs(json, "ret", 0) || !NumberIs(json, "errcode", 0)) throw new InvalidDataException();
         return json;
     }
 }
