@@ -19,7 +19,7 @@ public partial class App
     /// <summary>
     /// Smoke mode needs exactly "--smoke-test" followed by one fully qualified directory.
     /// </summary>
-    internal static string? SmokeDirectory { get; } = Environment.GetCommandLineArgs() is [_, "--smoke-test", var outcome] && Path.IsPathFullyQualified(outcome) ? outcome : null;
+    internal static string? SmokeDirectory { get; } = Environment.GetCommandLineArgs() is [_, "--smoke-test", var directory] && Path.IsPathFullyQualified(directory) ? directory : null;
     internal static string? SmokeLanguage => SmokeDirectory is null ? null : Environment.GetEnvironmentVariable("HOP_SMOKE_LANGUAGE");
     /// <summary>
     /// A launch link is taken only when exactly one argument follows the executable.
@@ -73,7 +73,7 @@ public partial class App
     /// Port 0 lets smoke runs take any free port. The token from the environment applies only
     /// outside smoke runs.
     /// </summary>
-    public LoopbackMcpHost Mcp { get; } = new(SmokeDirectory is null ? 49372 : 0, SmokeDirectory is null ? Environment.GetEnvironmentVariable("HOP_MCP_TOKEN") : null);
+    public LoopbackMcpHost Mcp { get; } = new(SmokeDirectory is null ? AiWorkspace.Port : 0, SmokeDirectory is null ? Environment.GetEnvironmentVariable("HOP_MCP_TOKEN") : null);
 
     public App() => InitializeComponent();
 
@@ -148,9 +148,9 @@ public partial class App
 
     internal async Task<SiteObservation> CheckProjectSite(StudioRecord project, CancellationToken token)
     {
-        SiteObservation maintenance = await SiteObservation.Check(ServicesHttp, project.Url, token);
-        Studios.RecordSiteCheck(project.Id, project.Url, maintenance);
-        return maintenance;
+        SiteObservation observation = await SiteObservation.Check(ServicesHttp, project.Url, token);
+        Studios.RecordSiteCheck(project.Id, project.Url, observation);
+        return observation;
     }
 
     // The browser remains whole without an AI account; MCP is an optional client.
@@ -187,9 +187,9 @@ public partial class App
             _approval!.InvalidatePending();
             Mcp.Dispose();
             _protocol!.ResetSessions();
-            foreach (var tab in _windows.Where(window => !window.PrivateBrowsing)) tab.StopAgentWork();
+            foreach (var window in _windows.Where(window => !window.PrivateBrowsing)) window.StopAgentWork();
         }
-        foreach (var tab in _windows.Where(window => !window.PrivateBrowsing)) tab.RefreshConnections();
+        foreach (var window in _windows.Where(window => !window.PrivateBrowsing)) window.RefreshConnections();
     }
 
     private Task<bool> ApproveMachine(CancellationToken token)
@@ -206,7 +206,7 @@ public partial class App
     {
         _approval!.Revoke();
         _protocol!.ResetSessions();
-        foreach (var tab in _windows.Where(window => !window.PrivateBrowsing)) tab.StopAgentWork();
+        foreach (var window in _windows.Where(window => !window.PrivateBrowsing)) window.StopAgentWork();
     }
 
     internal async Task<string?> RequestJobReply(StudioRecord record, string incoming, CancellationToken token)
@@ -487,7 +487,7 @@ public partial class App
         string? key = null;
         try
         {
-            if (_normalWindow is { } ownerWindow && Mcp.IsListening && Store.Settings.AiMachineApproved &&
+            if (_normalWindow is not null && Mcp.IsListening && Store.Settings.AiMachineApproved &&
                 ExternalAi.Client(CurrentClient?.Name) is { } cli)
             {
                 key = _protocol!.RegisterWorker(WeChatTasks.BrowserTools);
@@ -547,7 +547,7 @@ public partial class App
         window.Closed += (_, _) =>
         {
             _windows.Remove(window);
-            if (_normalWindow == (Window)window) _normalWindow = _windows.LastOrDefault(w => !w.PrivateBrowsing);
+            if (_normalWindow == window) _normalWindow = _windows.LastOrDefault(w => !w.PrivateBrowsing);
             // Closing the last window ends background work, stops the listener and releases the
             // single-instance mutex.
             if (_windows.Count != 0) return;

@@ -13,7 +13,7 @@ public sealed class BrowserTab { public string Id{get;}=Guid.NewGuid().ToString(
     public TaskCompletionSource<int>? UploadSelection{get;set;}
     // Page.fileChooserOpened: hands the chooser's input to the waiting upload. An event without
     // a backendNodeId completes nothing, and the upload times out.
-    public void Selected(CoreWebView2 sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
+    public void OnFileChooserOpened(CoreWebView2 sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
     {
         if (JsonNode.Parse(e.ParameterObjectAsJson)?["backendNodeId"] is { } id) UploadSelection?.TrySetResult((int)id);
     }

@@ -28,7 +28,7 @@ public sealed class LoopbackMcpHost : IDisposable
     /// With bindPort 0 the OS picks a free port; Port reports the port actually bound once Start
     /// succeeds.
     /// </summary>
-    public LoopbackMcpHost(int bindPort = 49372, string? optionalBearer = null)
+    public LoopbackMcpHost(int bindPort = AiWorkspace.Port, string? optionalBearer = null)
     {
         _bindPort = _port = bindPort;
         _optionalBearer = optionalBearer;

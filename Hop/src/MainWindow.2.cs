@@ -41,16 +41,16 @@ public sealed partial class MainWindow: Window
                 token.ThrowIfCancellationRequested();
                 var end = System.Math.Min(offset + 40, count);
                 var results = await DevTools(core, "DOM.getSearchResults", new { searchId, fromIndex = offset, toIndex = end });
-                var objects = (System.Text.Json.Nodes.JsonArray)results["nodeIds"]!;
-                var reads = objects.Select(async id => {
+                var nodeIds = (System.Text.Json.Nodes.JsonArray)results["nodeIds"]!;
+                var reads = nodeIds.Select(async id => {
                     var remote = await DevTools(core, "DOM.resolveNode", new { nodeId = (int)id!, executionContextId = context, objectGroup = group });
-                    return (object)new { objectId = (string)remote["object"]!["objectId"]! };
+                    return new { objectId = (string)remote["object"]!["objectId"]! };
                 });
-                var audited = await System.Threading.Tasks.Task.WhenAll(reads);
+                var remoteObjects = await System.Threading.Tasks.Task.WhenAll(reads);
                 // The page function takes four fixed arguments followed by one remote object per
                 // node in this batch, in search order.
                 object[] args = [new { value = "windows_audit_closed" }, new { value = new { protocol = refBase, capture = refClient } }, new { value = (object?)null },
-                    new { value = url }, .. audited];
+                    new { value = url }, .. remoteObjects];
                 var called = await DevTools(core, "Runtime.callFunctionOn", new {
                     executionContextId = context, functionDeclaration = PageFunction.Value,
                     returnByValue = true, awaitPromise = true, arguments = args
@@ -110,10 +110,10 @@ public sealed partial class MainWindow: Window
             Clipboard.SetContent(package);
         }));
         OverlayBody.Children.Add(ActionButton("AiConnectClients", async () => {
-            var refused = await app.ConnectClients(_closed.Token);
-            ShowMessage(refused.Count == 0 ? L10n.Get("AiClientSetupDone")
-                : L10n.Format("AiClientSetupFailed", string.Join(", ", refused)),
-                refused.Count > 0);
+            var failures = await app.ConnectClients(_closed.Token);
+            ShowMessage(failures.Count == 0 ? L10n.Get("AiClientSetupDone")
+                : L10n.Format("AiClientSetupFailed", string.Join(", ", failures)),
+                failures.Count > 0);
         }));
         OverlayBody.Children.Add(Body(string.Join(", ", app.ConnectedClients)));
         OverlayBody.Children.Add(ActionButton("AiResetClients", () => {
@@ -176,7 +176,7 @@ public sealed partial class MainWindow: Window
         var providers = BackgroundModel.Providers.ToArray();
         foreach (var item in providers)
             provider.Items.Add(new ComboBoxItem {
-                Content = item.Id == "custom" ? L10n.Get("AiCustom") : item.Label, Tag = item
+                Content = item.Id == BackgroundModel.CustomId ? L10n.Get("AiCustom") : item.Label, Tag = item
             });
         // IndexOf returns -1 when the provider is not found; Max keeps the selection on the first
         // item then.
@@ -257,7 +257,7 @@ public sealed partial class MainWindow: Window
         ShowOverlayPanel(PanelKind.Settings, "WeComConnection");
         var app = App.CurrentApp;
             OverlayBody.Children.Add(ActionButton("Back", ShowSettings));
-            OverlayBody.Children.Add(Body(L10n.Get(app.Secrets.Has("wecom") ? "WeComConnected" : "WeComDisconnected")));
+            OverlayBody.Children.Add(Body(L10n.Get(app.Secrets.Has(App.WeComSecret) ? "WeComConnected" : "WeComDisconnected")));
             AddPersonalWeChatSettings(app);
             OverlayBody.Children.Add(Heading("WeComGroup"));
             OverlayBody.Children.Add(Body(L10n.Get("WeComDetail")));
@@ -272,7 +272,7 @@ public sealed partial class MainWindow: Window
                 var key = WeComNotifications.KeyFromUrl(hook.Password);
                 if (key == null) { ShowMessage(L10n.Get("WeComInvalid"), true); return; }
                 busy = true;
-                try { await app.Secrets.Write("wecom", key);
+                try { await app.Secrets.Write(App.WeComSecret, key);
                     // The panel is rebuilt only if it still shows this form, so navigating away
                     // during the write is not undone.
                     if (OverlayBody.Children.Contains(hook)) ShowWeComSettings(); }
@@ -290,7 +290,7 @@ public sealed partial class MainWindow: Window
             }));
             OverlayBody.Children.Add(ActionButton("Remove", () => {
                 if (busy) return;
-                try { app.Secrets.Remove("wecom"); ShowWeComSettings(); }
+                try { app.Secrets.Remove(App.WeComSecret); ShowWeComSettings(); }
                 catch (System.Exception) { ShowMessage(L10n.Get("OperationFailed"), true); }
             }));
     }

@@ -265,7 +265,7 @@ namespace Hop
                 // The for variable is shared by every closure, so each accelerator needs its own
                 // copy.
                 int captured = index;
-                AddAccel((VirtualKey)((int)VirtualKey.Number1 + captured), VirtualKeyModifiers.Control, () =>
+                AddAccel(VirtualKey.Number1 + captured, VirtualKeyModifiers.Control, () =>
                 {
                     var tabs = VisibleTabs();
                     int target = captured == 8 ? tabs.Count - 1 : captured;
@@ -515,7 +515,7 @@ namespace Hop
             // The port is formatted with the invariant culture so no culture-specific separators
             // appear in it.
             AiStatus.Text = mcp.IsListening
-                ? L10n.Format("AiMcpOn", "127.0.0.1:" + mcp.Port.ToString(System.Globalization.CultureInfo.InvariantCulture))
+                ? L10n.Format("AiMcpOn", AiWorkspace.BindAddress + ":" + mcp.Port.ToString(System.Globalization.CultureInfo.InvariantCulture))
                 : L10n.Get("AiMcpOff");
         }
 

@@ -13,13 +13,13 @@ public sealed partial class MainWindow
     /// Returns null for tool names not handled here; every handled tool returns a JSON string or
     /// throws.
     /// </summary>
-    private async Task<string?> RunApplicationTool(string ownerId, string owner, string tool, JsonObject args, CancellationToken token)
+    private async Task<string?> RunApplicationTool(string ownerId, string ownerName, string tool, JsonObject args, CancellationToken token)
     {
         string? Str(string key) => (string?)args[key];
         // The person is asked in the client's name; a refusal ends the tool call.
         async Task Approve(string key)
         {
-            if (!await ConfirmAI(L10n.Format("AiAction", owner, L10n.Get("AppName"), L10n.Get(key)), token))
+            if (!await ConfirmAI(L10n.Format("AiAction", ownerName, L10n.Get("AppName"), L10n.Get(key)), token))
                 throw new OperationCanceledException("User declined");
         }
         var app = App.CurrentApp;
@@ -27,7 +27,7 @@ public sealed partial class MainWindow
         switch (tool)
         {
             case "settings_list":
-                return J(new
+                return ToJson(new
                 {
                     settings.SearchEngine,
                     settings.BlockAds,
@@ -39,7 +39,7 @@ public sealed partial class MainWindow
                     messageIntervalSeconds = settings.JobSchedule.MessageIntervalSeconds,
                     bossDailyLimit = settings.JobSchedule.BossDailyLimit,
                     automaticMessageHandling = settings.JobSchedule.Enabled,
-                    notificationConfigured = app.WeChatStatus == "WeComConnected" || app.Secrets.Has("wecom"),
+                    notificationConfigured = app.WeChatStatus == "WeComConnected" || app.Secrets.Has(App.WeComSecret),
                     engines = SearchEngines.All.Select(e => e.Id),
                     settableKeys = new[] { "search_engine", "block_ads", "show_frequent_sites", "application_windows", "application_weekdays", "job.messageIntervalSeconds", "job.bossDailyLimit", "job.automaticMessageHandling" }
                 });
@@ -49,9 +49,9 @@ public sealed partial class MainWindow
                 if (Str("key") is "ai_control" or "ask_before_sensitive_actions")
                     throw new InvalidOperationException(L10n.Get("AiControlLocalOnly"));
                 UpdateSetting(Str("key"), Str("value"));
-                return J(new { ok = true });
+                return ToJson(new { ok = true });
             case "list_history":
-                return J(new
+                return ToJson(new
                 {
                     ok = true,
                     items = app.Store.History.Take(100).Select(item => new { title = item.Title, url = AiWorkspace.PageAddress(item.Url), visitedAt = item.VisitedAt })
@@ -59,7 +59,7 @@ public sealed partial class MainWindow
             case "clear_history":
                 await Approve("ClearHistory"); app.Store.ClearHistory(); return "{}";
             case "list_bookmarks":
-                return J(new
+                return ToJson(new
                 {
                     ok = true,
                     items = app.Store.Bookmarks.Take(100).Select(item => new { title = item.Title, url = AiWorkspace.PageAddress(item.Url), addedAt = item.AddedAt })
@@ -78,7 +78,7 @@ public sealed partial class MainWindow
                 app.Store.RemoveBookmark(matches[0].Url); UpdateChrome(); return "{}";
             case "list_downloads":
                 // Downloads from private windows are never shown to the assistant.
-                return J(new { ok = true, items = app.Store.Downloads.Where(d => !d.FromPrivateWindow).Take(100) });
+                return ToJson(new { ok = true, items = app.Store.Downloads.Where(d => !d.FromPrivateWindow).Take(100) });
             case "site_blocking":
                 var blockedSite = PageSite(Str("url")) ?? throw new ArgumentException("Expected an HTTP(S) site.");
                 var blockingValue = Str("value");
@@ -89,9 +89,9 @@ public sealed partial class MainWindow
                     if (!bool.TryParse(blockingValue, out var blocked)) throw new ArgumentException("Expected true or false.");
                     settings.SetSiteBlocking(blockedSite, blocked); app.Store.Save();
                 }
-                return J(new { site = blockedSite, blocked = settings.BlockingEnabledFor(blockedSite) });
+                return ToJson(new { site = blockedSite, blocked = settings.BlockingEnabledFor(blockedSite) });
             case "site_catalog":
-                return J(new { items = SuggestedSites.Value.Search(Str("query") ?? "").Take(TabLimit) });
+                return ToJson(new { items = SuggestedSites.Value.Search(Str("query") ?? "").Take(TabLimit) });
             case "browser_panel":
                 var panel = Str("panel");
                 switch (panel)
@@ -123,13 +123,13 @@ public sealed partial class MainWindow
                 else throw new ArgumentException("Download action is unavailable.");
                 return "{}";
             case "studio_list":
-                return J(new
+                return ToJson(new
                 {
                     ok = true,
                     items = app.Studios.List(Str("studio")!).Take(TabLimit)
                 });
             case "studio_save":
-                return J(new
+                return ToJson(new
                 {
                     ok = true,
                     item = app.Studios.Save(
@@ -140,7 +140,7 @@ public sealed partial class MainWindow
                 // Invariant culture makes "12.50" parse the same whatever the UI language is.
                 var listing = CommerceListing.Parse(Str("sku"), Str("currency"), Str("price"), Str("cost"), Str("stock"),
                     System.Globalization.CultureInfo.InvariantCulture);
-                return J(new
+                return ToJson(new
                 {
                     ok = true,
                     item = app.Studios.Save(
@@ -148,7 +148,7 @@ public sealed partial class MainWindow
                         Str("url") ?? "", Str("notes") ?? "", listing: listing)
                 });
             case "commerce_get_profit":
-                return J(new
+                return ToJson(new
                 {
                     totals = StudioReports.Inventory(app.Studios.List("commerce"))
                 });
@@ -156,9 +156,9 @@ public sealed partial class MainWindow
                 var recordedMetrics = CreatorMetrics.Parse(
                     Str("views"), Str("likes"), Str("comments"), DateTimeOffset.UtcNow);
                 app.Studios.RecordMetrics(Str("id"), recordedMetrics);
-                return J(recordedMetrics);
+                return ToJson(recordedMetrics);
             case "creator_export_csv":
-                return J(new
+                return ToJson(new
                 {
                     ok = true,
                     csv = StudioReports.CreatorCsv(app.Studios.List("creator").Take(100))
@@ -168,10 +168,10 @@ public sealed partial class MainWindow
                 // unknown.
                 var project = app.Studios.List("developer").FirstOrDefault(p => p.Id == Str("id")) ??
                     throw new KeyNotFoundException("Unknown project.");
-                return J(await app.CheckProjectSite(project, token));
+                return ToJson(await app.CheckProjectSite(project, token));
             case "studio_delete":
                 await Approve("Remove");
-                return J(new { ok = app.Studios.Delete(Str("studio")!, Str("id")!) });
+                return ToJson(new { ok = app.Studios.Delete(Str("studio")!, Str("id")!) });
             case "job_start_chat":
                 var job = app.Studios.List("job").FirstOrDefault(p => p.Id == Str("id")) ??
                     throw new KeyNotFoundException("Unknown job.");
@@ -183,16 +183,16 @@ public sealed partial class MainWindow
                 // The run goes on after the tool returns; RunJobChat reports its own end in the chat
                 // panel.
                 _ = RunJobChat(job, conversation, args["send_resume"]?.GetValue<bool>() == true, ownerId);
-                return J(new { ok = true, started = true, job = job.Title });
+                return ToJson(new { ok = true, started = true, job = job.Title });
             case "job_stop_chat":
                 // Only the client that started the chat can stop it; others get stopped=false and
                 // the chat goes on.
                 if (_jobChat != null && _jobStarter == ownerId)
                 {
                     _jobChat.Cancel();
-                    return J(new { stopped = true });
+                    return ToJson(new { stopped = true });
                 }
-                return J(new { stopped = false });
+                return ToJson(new { stopped = false });
             case "notify_user":
                 // body is preferred and text is a fallback.
                 var notification = Str("body") ?? Str("text");
@@ -205,7 +205,7 @@ public sealed partial class MainWindow
                     throw new ArgumentException("Expected a short notification.");
                 // Availability is checked before approval, so the user is never asked about a
                 // message that cannot be sent.
-                if (!app.CanNotify) return J(new { status = "unavailable" });
+                if (!app.CanNotify) return ToJson(new { status = "unavailable" });
                 await Approve("WeComConnection");
                 // The connection kind is read before sending so the reply names the channel that
                 // was used.
@@ -220,9 +220,9 @@ public sealed partial class MainWindow
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    return J(new { status = "failed" });
+                    return ToJson(new { status = "failed" });
                 }
-                return J(new { status = personal ? "sent_wechat" : "sent_wecom" });
+                return ToJson(new { status = personal ? "sent_wechat" : "sent_wecom" });
             default:
                 return null;
         }

@@ -112,7 +112,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     internal static string FormatMinutes(int minutes) => FormattableString.Invariant($"{minutes / 60:00}:{minutes % 60:00}");
 
-    internal static string J(object data)
+    internal static string ToJson(object data)
     {
         return JsonSerializer.Serialize(data);
     }

@@ -93,9 +93,9 @@ public sealed partial class MainWindow : Window
             var detected = text.Length >= 60 || declared.Length == 0
                 ? await Task.Run(() => LanguageRecognition.Detect(text))
                 : null;
-            var useful = string.IsNullOrEmpty(detected) ? declared : detected;
-            if (!IsForeign(useful) || (declared.Length > 0 && !IsForeign(declared))) return;
-            var source = CultureInfo.GetCultureInfo(useful).Name;
+            var language = string.IsNullOrEmpty(detected) ? declared : detected;
+            if (!IsForeign(language) || (declared.Length > 0 && !IsForeign(declared))) return;
+            var source = CultureInfo.GetCultureInfo(language).Name;
             if (doc != tab.RefBase || !_tabs.Contains(tab)) return;
             var names = await TranslationCall(tab, "names", source);
             if (doc != tab.RefBase || !_tabs.Contains(tab)) return;
@@ -219,7 +219,7 @@ public sealed partial class MainWindow : Window
         OverlayBody.Children.Add(Body(L10n.Get(app.WeChatStatus)));
         OverlayBody.Children.Add(ActionButton("WeChatConnect", async () =>
         {
-            await AiDialogAsync(app);
+            await ShowWeChatPairingAsync(app);
             if (_panel == PanelKind.Settings) ShowWeComSettings();
         }));
         OverlayBody.Children.Add(ActionButton("WeChatDisconnect", async () =>

@@ -13,7 +13,7 @@ namespace Hop;
 
 public sealed partial class MainWindow
 {
-    // 履歴を消す前に確認ダイアログを出し、了承されたら消去して履歴パネルを描き直す。
+    // Asks before clearing the history; once agreed, clears it and redraws the history panel.
     private async Task ClearHistoryAsync()
     {
         var dialog = new ContentDialog
@@ -37,7 +37,8 @@ public sealed partial class MainWindow
         }
     }
 
-    // タブを作ってタブ列へ差し込む。owner 付きのタブには印刷要求の橋渡しと注入スクリプトを仕込む。
+    // Creates a tab and adds it to the tab strip. A tab with an owner gets the print-request bridge
+    // and the injected scripts.
     private async Task<BrowserTab?> CreateTabAsync(bool select = true, string? owner = null, string? ownerName = null)
     {
         if (_environment == null)
@@ -203,7 +204,7 @@ public sealed partial class MainWindow
         return tab;
     }
 
-    // DevTools プロトコルのメソッドを呼び、応答の JSON を返す。
+    // Calls a DevTools protocol method and returns its JSON response.
     private static async Task<JsonNode> DevTools(CoreWebView2 core, string method, object parameters)
     {
         string response = await core.CallDevToolsProtocolMethodAsync(method, JsonSerializer.Serialize(parameters));

@@ -22,12 +22,12 @@ public sealed partial class MainWindow : Window
         var after = await ScreenshotStateAsync(scan, core, context, refBase, refClient, url, token);
         // A scroll or resize during capture would misalign the masks with the pixels, so the shot
         // is rejected rather than returned.
-        if (!JsonNode.DeepEquals(before.Item1, after.Item1) || !JsonNode.DeepEquals(before.Item2, after.Item2))
+        if (!JsonNode.DeepEquals(before.Scan, after.Scan) || !JsonNode.DeepEquals(before.ClosedMasks, after.ClosedMasks))
             throw new InvalidOperationException("Screenshot viewport changed. Take a new screenshot.");
         token.ThrowIfCancellationRequested();
-        var viewport = before.Item1["viewport"]!;
+        var viewport = before.Scan["viewport"]!;
         // The before state is used; it has been shown equal to the after state.
-        var masks = ((JsonArray)before.Item1["masks"]!).Concat(before.Item2).Select(mask => new ScreenshotMask(
+        var masks = ((JsonArray)before.Scan["masks"]!).Concat(before.ClosedMasks).Select(mask => new ScreenshotMask(
             mask!["left"]!.GetValue<double>(),
             mask["top"]!.GetValue<double>(),
             mask["right"]!.GetValue<double>(),
@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
     /// The page's own scan (viewport and field masks), then the masks for controls that only
     /// DevTools can reach.
     /// </summary>
-    static async Task<(JsonNode, JsonArray)> ScreenshotStateAsync(Func<Task<JsonNode?>> scan, CoreWebView2 core, int context, long refBase, string refClient, string url, CancellationToken token) =>
+    static async Task<(JsonNode Scan, JsonArray ClosedMasks)> ScreenshotStateAsync(Func<Task<JsonNode?>> scan, CoreWebView2 core, int context, long refBase, string refClient, string url, CancellationToken token) =>
         ((await scan())!, await AuditClosedControls(core, context, refBase, refClient, url, token));
 
     async Task ShowReaderAsync()

@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
@@ -23,11 +22,10 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.UI;
 using WinRT.Interop;
-using WindowsMicrophonePrivacy = Windows.Security.Authorization.AppCapabilityAccess.AppCapability;
 
 namespace Hop;
 
-public sealed partial class MainWindow : Window, IComponentConnector
+public sealed partial class MainWindow : Window
 {
     public async Task ShowStartupAsync()
     {
@@ -120,9 +118,9 @@ public sealed partial class MainWindow : Window, IComponentConnector
         }
     }
 
-    private async Task AiDialogAsync(App app)
+    private async Task ShowWeChatPairingAsync(App app)
     {
-        using var token = CancellationTokenSource.CreateLinkedTokenSource(_closed.Token);
+        using var pairing = CancellationTokenSource.CreateLinkedTokenSource(_closed.Token);
         var image = new Image { Width = 240, Height = 240, Visibility = Visibility.Collapsed };
         var status = Body(L10n.Get("WeChatGenerating"));
         var done = new Button { Content = L10n.Get("Close"), Visibility = Visibility.Collapsed };
@@ -140,7 +138,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
         };
         void Close(object sender, RoutedEventArgs args)
         {
-            token.Cancel();
+            pairing.Cancel();
             dialog.Hide();
         }
         done.Click += Close;
@@ -153,11 +151,11 @@ public sealed partial class MainWindow : Window, IComponentConnector
             // The dialog is shown before generation starts, so generation can update it while it
             // is open.
             var task = dialog.ShowAsync().AsTask();
-            var generation = GenerateWeChatCodeAsync(app, image, status, done, dialog, token.Token);
+            var generation = GenerateWeChatCodeAsync(app, image, status, done, dialog, pairing.Token);
             await task;
             // However the dialog closed, generation is cancelled and awaited before the semaphore
             // is released.
-            token.Cancel();
+            pairing.Cancel();
             await generation;
         }
         finally
@@ -223,7 +221,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
         }
     }
 
-    private async Task<string> EngineToolAsync(BrowserTab tab, string tool, JsonObject args, CancellationToken token)
+    private async Task<string> RunPageToolAsync(BrowserTab tab, string tool, JsonObject args, CancellationToken token)
     {
         Debug.Assert(tab.WebView.CoreWebView2 != null);
         var core = tab.WebView.CoreWebView2;
@@ -241,7 +239,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
         Task<JsonNode> Run(JsonNode? previous) => CallPageFunction(core, context, tool, args, previous, url);
         if (tool == "upload_file")
         {
-            return await PerformAiAction(tab, context, args, token);
+            return await UploadFileAsync(tab, context, args, token);
         }
         // A missing mode is allowed; any other mode than visual is rejected.
         if (tool == "screenshot" && (string?)args["mode"] is string mode && mode != "visual")
@@ -292,10 +290,10 @@ public sealed partial class MainWindow : Window, IComponentConnector
             }
             // Only clicks, submitting typing, and Enter or Space can set off the action, so only
             // these can ask for confirmation.
-            bool locator = tool == "click" ||
+            bool canTriggerAction = tool == "click" ||
                 (tool == "type_text" && args["submit"]?.GetValue<bool>() == true) ||
                 (tool == "press_key" && ((string?)args["key"]) is "Enter" or "Space");
-            if (locator &&
+            if (canTriggerAction &&
                 ActionPolicy.RequiresConfirmation(App.CurrentApp.Store.Settings.AskBeforeSensitiveActions, action, result["file"]?.GetValue<bool>() == true,
                     result["submit"]?.GetValue<bool>() == true && string.IsNullOrWhiteSpace(action)) &&
                 !await ConfirmAI(L10n.Format("AiAction", tab.OwnerName, new Uri(url).Host, action), token))

@@ -9,10 +9,6 @@ using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
-using CoreVirtualKeyStates = Windows.UI.Core.CoreVirtualKeyStates;
-using PdfDocument = Windows.Data.Pdf.PdfDocument;
-using UiColors = Microsoft.UI.Colors;
-using UiBrushes = Microsoft.UI.Xaml.Media.SolidColorBrush;
 using Windows.System;
 using Windows.UI;
 using System.Linq;
@@ -84,7 +80,7 @@ public sealed partial class MainWindow : Window
         }
         catch (OperationCanceledException) { }
     }
-    async Task<string> PerformAiAction(BrowserTab tab, int context, JsonObject args, CancellationToken token)
+    async Task<string> UploadFileAsync(BrowserTab tab, int context, JsonObject args, CancellationToken token)
     {
         var reference = (string?)args["ref"];
         var selector = (string?)args["selector"];
@@ -95,19 +91,19 @@ public sealed partial class MainWindow : Window
         var drop = (string?)args["mode"] switch { "drop" => true, "chooser" or null => false, _ => throw new ArgumentException("Use chooser or drop") };
         var core = tab.WebView.CoreWebView2; var url = core.Source; var document = tab.RefBase;
         if (ActionPolicy.RequiresConfirmation(App.CurrentApp.Store.Settings.AskBeforeSensitiveActions, "", true, false) && !await ConfirmAI(L10n.Format("AiAction", tab.OwnerName, new Uri(url).Host, IoPath.GetFileName(path)), token)) throw new OperationCanceledException("User declined");
-        var pageArgs = new { @ref = reference, selector, mode = drop ? "drop" : "chooser", document, sequence = tab.Owner }; string? carrier = null; string? frame; Exception? failure = null;
+        var pageArgs = new { @ref = reference, selector, mode = drop ? "drop" : "chooser", document, sequence = tab.Owner }; string? carrier = null; Exception? failure = null;
         if (drop)
         {
-            var target = await InvokeAI("upload_target", new { }); carrier = (string?)target["objectId"] ?? throw new InvalidOperationException("Missing file carrier");
+            var target = await InvokePageFunction("upload_target", new { }); carrier = (string?)target["objectId"] ?? throw new InvalidOperationException("Missing file carrier");
             try
             {
-                TransferAI();
+                EnsureSamePage();
                 // The path is checked again right before use, and the file stays open with
                 // FileShare.Read, so no other writer or deleter can touch it while the path is
                 // passed on.
                 using var content = File.Open(AiUploadPath.CheckFile(path), FileMode.Open, FileAccess.Read, FileShare.Read);
                 await DevTools(core, "DOM.setFileInputFiles", new { objectId = carrier, files = new[] { path } });
-                var ready = await InvokeAI("upload_drop", new { objectId = carrier });
+                var ready = await InvokePageFunction("upload_drop", new { objectId = carrier });
                 if ((bool?)ready["value"] != true) throw new InvalidOperationException("Drop target changed");
             }
             catch (Exception ex) { failure = ex; }
@@ -119,27 +115,27 @@ public sealed partial class MainWindow : Window
         }
         // RunContinuationsAsynchronously keeps the event handler that completes this source from
         // running the rest of the upload inline.
-        frame = (string?)(await DevTools(core, "Page.getFrameTree", new { }))["frameTree"]?["frame"]?["id"]; tab.UploadSelection = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+        await DevTools(core, "Page.getFrameTree", new { }); tab.UploadSelection = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
         var opened = core.GetDevToolsProtocolEventReceiver("Page.fileChooserOpened"); int selected;
         // The handler is attached before interception is enabled, so a chooser opened by the page
         // cannot be missed.
-        opened.DevToolsProtocolEventReceived += tab.Selected; string? delivered = null;
+        opened.DevToolsProtocolEventReceived += tab.OnFileChooserOpened; string? delivered = null;
         try
         {
-            TransferAI();
+            EnsureSamePage();
             await DevTools(core, "Page.setInterceptFileChooserDialog", new { enabled = true });
-            var ready = await InvokeAI("upload_target", new { });
+            var ready = await InvokePageFunction("upload_target", new { });
             if ((bool?)ready["value"] != true) throw new InvalidOperationException("Stale upload ref");
             // If no chooser opens within 5 seconds, the wait throws a TimeoutException, which is
             // captured below like any other failure.
             selected = await tab.UploadSelection.Task.WaitAsync(TimeSpan.FromSeconds(5), token);
-            TransferAI();
+            EnsureSamePage();
             using var content = File.Open(AiUploadPath.CheckFile(path), FileMode.Open, FileAccess.Read, FileShare.Read);
             await DevTools(core, "DOM.setFileInputFiles", new { backendNodeId = selected, files = new[] { path } });
             delivered = "File delivered; verify the page receipt";
         }
         catch (Exception ex) { failure = ex; }
-        opened.DevToolsProtocolEventReceived -= tab.Selected;
+        opened.DevToolsProtocolEventReceived -= tab.OnFileChooserOpened;
         // Interception is turned off only while the tab is still open.
         if (_tabs.Contains(tab)) await DevTools(core, "Page.setInterceptFileChooserDialog", new { enabled = false });
         if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
@@ -148,7 +144,7 @@ public sealed partial class MainWindow : Window
         // The result stays a remote object, so drop mode's carrier element keeps its object id;
         // extra is a DevTools call argument after the four fixed ones. The user gesture lets the
         // page open the file chooser.
-        async Task<JsonNode> InvokeAI(string op, object extra)
+        async Task<JsonNode> InvokePageFunction(string op, object extra)
         {
             var called = await DevTools(core, "Runtime.callFunctionOn", new
             {
@@ -161,7 +157,7 @@ public sealed partial class MainWindow : Window
         }
 
         // Nothing is handed to a page other than the one the call began on.
-        void TransferAI()
+        void EnsureSamePage()
         {
             if (tab.RefBase != document || core.Source != url) throw new InvalidOperationException("Page changed; call read_page again");
         }

@@ -41,11 +41,11 @@ public sealed partial class MainWindow
         editor.Children.Add(notes);
         var listing = studio == "commerce" ? AddCommerceFields(editor, record?.Listing) : null;
         if (studio == "job" || studio == "creator") { editor.Children.Add(reminder); editor.Children.Add(time); }
-        var save = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var feedback = Body("");
-        editor.Children.Add(save);
+        editor.Children.Add(buttons);
         editor.Children.Add(feedback);
-        save.Children.Add(ActionButton("Save", () =>
+        buttons.Children.Add(ActionButton("Save", () =>
         {
             try
             {
@@ -67,7 +67,7 @@ public sealed partial class MainWindow
             // Blocks a second delete while the confirmation is still awaited. The finally
             // block resets it even when deletion throws.
             bool deleting = false;
-            save.Children.Add(ActionButton("Remove", async () =>
+            buttons.Children.Add(ActionButton("Remove", async () =>
             {
                 if (deleting) return;
                 deleting = true;

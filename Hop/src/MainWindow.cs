@@ -295,7 +295,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 args = new JsonObject { ["fields"] = fields };
             }
 
-            return await EngineToolAsync(tab, tool, args, token);
+            return await RunPageToolAsync(tab, tool, args, token);
         }
         finally
         {

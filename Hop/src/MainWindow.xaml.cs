@@ -218,11 +218,11 @@ public sealed partial class MainWindow
         OverlayList.ItemsSource = rows;
     }
 
-    private void ShowOverlayPanel(PanelKind panel, string title)
+    private void ShowOverlayPanel(PanelKind panel, string titleKey)
     {
         HideTranslation();
         _panel = panel;
-        OverlayTitle.Text = L10n.Get(title);
+        OverlayTitle.Text = L10n.Get(titleKey);
         OverlayTools.Visibility = Visibility.Collapsed;
         OverlayList.Visibility = Visibility.Collapsed;
         OverlayScroll.Visibility = Visibility.Visible;
@@ -377,7 +377,7 @@ public sealed partial class MainWindow
 
     private async Task OpenPrivacyAsync()
     {
-        const string url = "https://hop.ixbetor.com/privacy.html";
+        const string url = HopVersion.PrivacyPolicyUrl;
         HideOverlay();
         // Opens in a new tab. If that tab has no CoreWebView2 yet, the active tab navigates
         // instead.
