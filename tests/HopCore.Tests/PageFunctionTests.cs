@@ -10,7 +10,7 @@ public sealed class ChromiumFixture : IAsyncLifetime
     public async Task DisposeAsync() => await Page.DisposeAsync();
 }
 
-/// <summary>The page function composed as MainWindow.3.xaml.cs composes it, called as the window calls it.</summary>
+/// <summary>The page function composed as MainWindow.Helpers.cs composes it, called as the window calls it.</summary>
 public sealed class PageFunctionTests(ChromiumFixture fixture) : IClassFixture<ChromiumFixture>
 {
     private static string Asset(string name) => ChromiumPage.Asset(name);
